@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace WelriNex.App.Views;
+
+public partial class ResultView : UserControl
+{
+    /// <summary>
+    /// Loads the markup, whose compiled bindings expect a MainViewModel DataContext.
+    /// </summary>
+    public ResultView() { InitializeComponent(); }
+}

@@ -1,0 +1,77 @@
+using System.Text.Json.Serialization;
+using WelriNex.Core.Grading;
+using WelriNex.Core.Scanning;
+
+namespace WelriNex.Core.Model;
+
+public static class ComponentKindExtensions
+{
+    /// <summary>
+    /// Kinds not listed fall back to the enum member name.
+    /// </summary>
+    public static string DisplayName(this ComponentKind kind) => kind switch
+    {
+        ComponentKind.Processor => "Processador",
+        ComponentKind.Memory => "Memória",
+        ComponentKind.Motherboard => "Placa-mãe",
+        ComponentKind.Graphics => "Vídeo",
+        ComponentKind.Storage => "Armazenamento",
+        ComponentKind.Power => "Energia",
+        ComponentKind.Cooling => "Refrigeração",
+        _ => kind.ToString()
+    };
+
+    public static string ShortLabel(this ComponentKind kind) => kind switch
+    {
+        ComponentKind.Processor => "CPU",
+        ComponentKind.Memory => "Memória",
+        ComponentKind.Motherboard => "Placa",
+        ComponentKind.Graphics => "GPU",
+        ComponentKind.Storage => "Disco",
+        ComponentKind.Power => "Fonte",
+        ComponentKind.Cooling => "Ventoinhas",
+        _ => kind.ToString()
+    };
+}
+
+public sealed record ComponentResult
+{
+    public required ComponentKind Kind { get; init; }
+    public required string Model { get; init; }
+    public string Detail { get; init; } = "";
+
+    public double? Score { get; init; }
+    public HealthStatus Status { get; init; }
+
+    public ComponentCondition Condition { get; init; }
+    public string? StatusLabel { get; init; }
+    public string Headline { get; init; } = "—";
+    public string HeadlineCaption { get; init; } = "";
+    public string Note { get; init; } = "";
+    public IReadOnlyList<Metric> Metrics { get; init; } = Array.Empty<Metric>();
+
+    /// <summary>
+    /// Only Warning and Critical count; the flag is also passed to GradeScale when Grade is
+    /// derived.
+    /// </summary>
+    public bool HasAlert => Status is HealthStatus.Warning or HealthStatus.Critical;
+
+    /// <summary>
+    /// Nota sintética do componente, ou <c>null</c> quando ele não foi testado.
+    /// </summary>
+    [JsonIgnore]
+    public Grade? Grade => Condition switch
+    {
+        ComponentCondition.PhysicalDefect => Grading.Grade.E,
+        ComponentCondition.Unstable when Score is double u => Min(GradeScale.FromScore(u, HasAlert), Grading.Grade.D),
+        _ when Score is double s => GradeScale.FromScore(s, HasAlert),
+        _ => null
+    };
+
+    /// <summary>
+    /// Returns whichever grade has the lower enum value. Grade uses it to cap an Unstable component
+    /// against D. An Unstable component with no Score still gets no grade, while PhysicalDefect
+    /// gets E even when untested.
+    /// </summary>
+    private static Grade Min(Grade a, Grade b) => a >= b ? b : a;
+}
