@@ -152,7 +152,7 @@ public static partial class CompatibilityEvaluator
         return new CompatibilityResult(Score: finalScore, Grade: grade, Verdict: verdict,
             MeetsMinimum: meetsMinimum,
             MeetsRecommended: meetsRecommended,
-            Rows: rows, Fps: fps, Bottleneck: bottleneck,
+            Checks: rows, Fps: fps, Bottleneck: bottleneck,
             Confidence: hasRequirements ? confidence : ConfidenceLow, Blocker: blocker);
     }
 
@@ -305,6 +305,9 @@ public static partial class CompatibilityEvaluator
         public bool MeetsRecommended => Mine >= Rec * Tolerance;
 
         public double? Ratio => Mine is { } m && Rec is { } r && r > 0 ? m / r : null;
+
+        /// <summary>Mine, Min and Rec known and Min positive: the condition under which Score stops abstaining.</summary>
+        public bool Comparable => Mine is not null && Min is > 0 && Rec is not null;
 
         public CheckStatus Status =>
             !Comparable

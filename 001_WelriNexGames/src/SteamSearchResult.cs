@@ -6,4 +6,4 @@ namespace WelriNex.Games;
 public sealed record SteamSearchResult(
     int AppId,
     string Name,
-    string TinyImage);
+    string TinyImage = "");

@@ -2,6 +2,9 @@ using WelriNex.Core.Grading;
 
 namespace WelriNex.Games;
 
+/// <summary>Veredito de uma linha de requisito: abaixo do mínimo, entre mínimo e recomendado, ou acima.</summary>
+public enum CheckStatus { Unknown, Below, BetweenMinimumAndRecommended, MeetsMinimum, MeetsRecommended }
+
 /// <summary>
 /// Uma linha da tabela comparativa (item · mínimo · recomendado · sua máquina · veredito).
 /// </summary>
@@ -21,6 +24,6 @@ public sealed record CompatibilityResult(
     bool MeetsRecommended,
     IReadOnlyList<RequirementCheck> Checks,
     IReadOnlyList<FpsEstimate> Fps,
-    string Bottleneck,
+    string? Bottleneck,
     string Confidence,
     string? Blocker);

@@ -48,7 +48,7 @@ public sealed class MacHardwareProvider : IHardwareProvider
             var p = Sysctl("hw.perflevel0.physicalcpu");
             var e = Sysctl("hw.perflevel1.physicalcpu");
             // The P/E split is shown only when hw.perflevel1.physicalcpu gives a value.
-            comps.Add(new(ComponentKind.Cpu, _cpuName,
+            comps.Add(new(ComponentKind.Processor, _cpuName,
                 e != null ? $"{cores} núcleos ({p}P + {e}E)" : $"{cores} núcleos"));
             comps.Add(new(ComponentKind.Memory, $"{_totalMemory / Gb:0} GB",
                 Str(hw, "chip_type") != null ? "Memória unificada" : ""));
@@ -60,7 +60,7 @@ public sealed class MacHardwareProvider : IHardwareProvider
             {
                 _gpuName = Str(disp, "sppci_model") ?? "GPU";
                 var gc = Str(disp, "sppci_cores");
-                comps.Add(new(ComponentKind.Gpu, _gpuName, gc != null ? $"{gc} núcleos de GPU" : ""));
+                comps.Add(new(ComponentKind.Graphics, _gpuName, gc != null ? $"{gc} núcleos de GPU" : ""));
             }
 
             var smartFail = false;
@@ -83,9 +83,9 @@ public sealed class MacHardwareProvider : IHardwareProvider
                     {
                         diskModel = Str(disk, "device_model")?.Trim() ?? "";
                         diskKind = nvme ? DiskKind.Nvme
-                            : Str(disk, "spsata_medium_type") == "Rotational" ? DiskKind.Hdd : DiskKind.Ssd;
+                            : Str(disk, "spsata_medium_type") == "Rotational" ? DiskKind.Hdd : DiskKind.SataSsd;
                     }
-                    comps.Add(new(ComponentKind.Disk, Str(disk, "device_model")?.Trim() ?? Str(disk, "_name") ?? "Disco",
+                    comps.Add(new(ComponentKind.Storage, Str(disk, "device_model")?.Trim() ?? Str(disk, "_name") ?? "Disco",
                         Str(disk, "size") ?? "",
                         smart == "Verified" ? "OK" : smart, smart != null ? "SMART" : null, smart == "Verified" ? "SMART sem falhas" : smart != null ? $"SMART: {smart}" : null));
                 }
@@ -106,17 +106,17 @@ public sealed class MacHardwareProvider : IHardwareProvider
                 var healthState = Str(h, "sppower_battery_health");
                 var statePt = healthState switch { "Good" => "Condição normal", "Fair" => "Condição razoável",
                     "Poor" or "Check Battery" => "Recomendado trocar", _ => healthState };
-                comps.Add(new(ComponentKind.Psu, "Bateria", $"{cycles} ciclos", cap, "saúde da bateria", statePt));
+                comps.Add(new(ComponentKind.Power, "Bateria", $"{cycles} ciclos", cap, "saúde da bateria", statePt));
             }
             else
             {
-                comps.Add(new(ComponentKind.Psu, "Fonte interna", "sem medição direta"));
+                comps.Add(new(ComponentKind.Power, "Fonte interna", "sem medição direta"));
             }
 
             // A passive-cooling model is detected only by "MacBook Air" in the machine name.
             comps.Add(_boardName.Contains("MacBook Air", StringComparison.OrdinalIgnoreCase)
-                ? new(ComponentKind.Fan, "Sem ventoinha", "refrigeração passiva", null, null, "Nada a medir neste modelo")
-                : new(ComponentKind.Fan, "Ventoinhas", "leitura via SMC ainda não implementada"));
+                ? new(ComponentKind.Cooling, "Sem ventoinha", "refrigeração passiva", null, null, "Nada a medir neste modelo")
+                : new(ComponentKind.Cooling, "Ventoinhas", "leitura via SMC ainda não implementada"));
 
             return new MachineInventory(DateTimeOffset.Now, comps)
             {
@@ -169,10 +169,10 @@ public sealed class MacHardwareProvider : IHardwareProvider
                     cap += dTot;
                     // A core whose total ticks did not advance is skipped to avoid dividing by
                     // zero; for example 30 load ticks out of 120 gives 25%.
-                    if (dTot > 0) readings.Add(new(ComponentKind.Cpu, _cpuName, SensorKind.Load, $"Núcleo {i + 1}", dLoad / dTot * 100));
+                    if (dTot > 0) readings.Add(new(ComponentKind.Processor, _cpuName, SensorKind.Load, $"Núcleo {i + 1}", dLoad / dTot * 100));
                 }
                 // The total goes to index 0 so it comes before the per-core readings.
-                if (cap > 0) readings.Insert(0, new(ComponentKind.Cpu, _cpuName, SensorKind.Load, "CPU Total", load / cap * 100));
+                if (cap > 0) readings.Insert(0, new(ComponentKind.Processor, _cpuName, SensorKind.Load, "CPU Total", load / cap * 100));
             }
             _lastTicks = ticks;
 
@@ -181,11 +181,11 @@ public sealed class MacHardwareProvider : IHardwareProvider
                 .Select(t => t.Celsius).ToList();
             if (cpuTemps.Count > 0)
             {
-                readings.Add(new(ComponentKind.Cpu, _cpuName, SensorKind.Temperature, "CPU (máxima)", cpuTemps.Max()));
-                readings.Add(new(ComponentKind.Cpu, _cpuName, SensorKind.Temperature, "CPU (média)", cpuTemps.Average()));
+                readings.Add(new(ComponentKind.Processor, _cpuName, SensorKind.Temperature, "CPU (máxima)", cpuTemps.Max()));
+                readings.Add(new(ComponentKind.Processor, _cpuName, SensorKind.Temperature, "CPU (média)", cpuTemps.Average()));
             }
             foreach (var t in temps.Where(t => t.Name.Contains("NAND", StringComparison.OrdinalIgnoreCase)))
-                readings.Add(new(ComponentKind.Disk, "SSD", SensorKind.Temperature, t.Name, t.Celsius));
+                readings.Add(new(ComponentKind.Storage, "SSD", SensorKind.Temperature, t.Name, t.Celsius));
 
             var usedBytes = Native.ReadUsedMemory();
             if (usedBytes is { } used && _totalMemory > 0)
@@ -200,7 +200,7 @@ public sealed class MacHardwareProvider : IHardwareProvider
             // to long.
             if (gpu?.GetValueOrDefault("PerformanceStatistics") is Dictionary<string, object> ps
                 && ps.GetValueOrDefault("Device Utilization %") is long du)
-                readings.Add(new(ComponentKind.Gpu, _gpuName, SensorKind.Load, "GPU", du));
+                readings.Add(new(ComponentKind.Graphics, _gpuName, SensorKind.Load, "GPU", du));
 
             var batt = Plist.Parse(Run("ioreg", "-rn AppleSmartBattery -a"))
                 .OfType<Dictionary<string, object>>().FirstOrDefault();
@@ -211,21 +211,21 @@ public sealed class MacHardwareProvider : IHardwareProvider
                 {
                     // Voltage is treated as millivolts: 12500 gives 12.5 V.
                     var volts = v / 1000.0;
-                    readings.Add(new(ComponentKind.Psu, "Bateria", SensorKind.Voltage, "Tensão", volts));
+                    readings.Add(new(ComponentKind.Power, "Bateria", SensorKind.Voltage, "Tensão", volts));
                     if (Num(batt, "Amperage") is { } a)
                     {
                         // A negative Amperage means discharging; -1500 gives 1.5 A, and at 12.5 V
                         // the power below is 18.75 W.
-                        readings.Add(new(ComponentKind.Psu, "Bateria", SensorKind.Current,
+                        readings.Add(new(ComponentKind.Power, "Bateria", SensorKind.Current,
                             a < 0 ? "Descarregando" : a > 0 ? "Carregando" : "Na tomada", Math.Abs(a) / 1000.0));
                         // Consumo da bateria: P = V * I
-                        readings.Add(new(ComponentKind.Psu, "Bateria", SensorKind.Power,
+                        readings.Add(new(ComponentKind.Power, "Bateria", SensorKind.Power,
                             "Consumo", Math.Abs(volts * a / 1000.0)));
                     }
                     if (Num(batt, "Temperature") is { } bt)
-                        readings.Add(new(ComponentKind.Psu, "Bateria", SensorKind.Temperature, "Bateria", bt / 100.0));
+                        readings.Add(new(ComponentKind.Power, "Bateria", SensorKind.Temperature, "Bateria", bt / 100.0));
                     if (Num(batt, "CurrentCapacity") is { } cc)
-                        readings.Add(new(ComponentKind.Psu, "Bateria", SensorKind.Load, "Carga", cc));
+                        readings.Add(new(ComponentKind.Power, "Bateria", SensorKind.Load, "Carga", cc));
                 }
             }
 

@@ -59,7 +59,7 @@ internal static partial class Native
     [LibraryImport(LibSystem)]
     private static partial int vm_deallocate(uint task, nint address, nuint size);
 
-    internal static unsafe List<(string Name, double Temperature)> ReadTemperatures()
+    internal static unsafe List<(string Name, double Celsius)> ReadTemperatures()
     {
         var results = new List<(string, double)>();
         var cf = NativeLibrary.Load(CoreFoundation);
@@ -126,14 +126,14 @@ internal static partial class Native
         return System.Text.Encoding.UTF8.GetString(buffer, new ReadOnlySpan<byte>(buffer, 256).IndexOf((byte)0));
     }
     // Ticks per CPU: user(0), system(1), idle(2), nice(3).
-    internal static unsafe (ulong Used, ulong All)[] ReadCpuTicks()
+    internal static unsafe (ulong Load, ulong Total)[] ReadCpuTicks()
     {
         // On failure nothing was mapped, so this returns before the try and skips the
         // deallocation.
         if (host_processor_info(mach_host_self(), ProcessorCpuLoadInfo, out var cpuCount, out var info, out var count) != 0) return [];
         try
         {
-            var result = new (ulong Used, ulong All)[(int)cpuCount];
+            var result = new (ulong Load, ulong Total)[(int)cpuCount];
             var ticks = (uint*)info;
             for (int i = 0; i < (int)cpuCount; i++)
             {

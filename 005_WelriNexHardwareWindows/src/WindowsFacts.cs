@@ -70,7 +70,7 @@ internal static class WindowsFacts
         // disk, the default tuple gives Unknown and a null name.
         DiskKind kind = phys.Bus == 17 ? DiskKind.Nvme :
                         phys.Media == 3 ? DiskKind.Hdd :
-                        phys.Media == 4 ? DiskKind.Ssd : DiskKind.Unknown;
+                        phys.Media == 4 ? DiskKind.SataSsd : DiskKind.Unknown;
         return _systemDisk = (kind, phys.Name);
     }
 

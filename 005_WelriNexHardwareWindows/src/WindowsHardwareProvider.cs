@@ -55,13 +55,13 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
                 // are left out.
                 var fans = AllSensors(hw).Count(s => s.SensorType == SensorType.Fan && s.Value is > 0);
                 if (fans > 0)
-                    parts.Add(new DetectedComponent(ComponentKind.Fan, $"{fans} ventoinha(s)", "lidas pela placa-mãe"));
+                    parts.Add(new DetectedComponent(ComponentKind.Cooling, $"{fans} ventoinha(s)", "lidas pela placa-mãe"));
             }
         }
 
         // Fonte sem sensor próprio: classe reconhecida, sem leitura direta.
-        if (parts.All(p => p.Kind != ComponentKind.PowerSupply))
-            parts.Add(new DetectedComponent(ComponentKind.PowerSupply, "Sem medição direta", "leitura via placa"));
+        if (parts.All(p => p.Kind != ComponentKind.Power))
+            parts.Add(new DetectedComponent(ComponentKind.Power, "Sem medição direta", "leitura via placa"));
         var cpu = _computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.Cpu);
         // NVIDIA or AMD is preferred; Intel is used only when neither is present.
         var gpu = _computer.Hardware.FirstOrDefault(h => h.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd)
@@ -76,8 +76,10 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
             .Sum(s => s.Value ?? 0f);
 
         // Parts are ordered by ComponentKind value.
-        var inventory = new MachineInventory(DateTimeOffset.Now, parts.OrderBy(p => p.Kind).ToList());
-        inventory.Facts = WindowsFacts.Collect(cpu is null ? "" : NameOf(cpu), gpu is null ? "" : NameOf(gpu), vramMb is null ? null : vramMb.Value / 1024.0, totalMemGb);
+        var inventory = new MachineInventory(DateTimeOffset.Now, parts.OrderBy(p => p.Kind).ToList())
+        {
+            Facts = WindowsFacts.Collect(cpu is null ? "" : NameOf(cpu), gpu is null ? "" : NameOf(gpu), vramMb is null ? null : vramMb.Value / 1024.0, totalMemGb)
+        };
         return inventory;
     }, ct);
 
@@ -95,10 +97,10 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
                 // Null and NaN readings are dropped, as are types that Map cannot translate.
                 if (s.Value is not { } raw || float.IsNaN(raw)) continue;
                 var mapped = Map(s.SensorType);
-                if (mapped == SensorKind.Unknown) continue;
+                if (mapped == SensorKind.Other) continue;
                 // Ventoinha lida pela placa-mãe vai para o bucket de ventoinhas.
                 var reportKind = hw.HardwareType == HardwareType.Motherboard && mapped == SensorKind.Fan
-                    ? ComponentKind.Fan
+                    ? ComponentKind.Cooling
                     : kind.Value;
                 readings.Add(new SensorReading(reportKind, NameOf(hw), mapped, s.Name, raw));
             }
@@ -162,13 +164,13 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
     /// </summary>
     private static ComponentKind? Classify(HardwareType type) => type switch
     {
-        HardwareType.Cpu => ComponentKind.Cpu,
-        HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel => ComponentKind.Gpu,
+        HardwareType.Cpu => ComponentKind.Processor,
+        HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel => ComponentKind.Graphics,
         HardwareType.Memory => ComponentKind.Memory,
-        HardwareType.Storage => ComponentKind.Ssd,
+        HardwareType.Storage => ComponentKind.Storage,
         HardwareType.Motherboard => ComponentKind.Motherboard,
-        HardwareType.Psu => ComponentKind.PowerSupply,
-        HardwareType.Cooler => ComponentKind.Fan,
+        HardwareType.Psu => ComponentKind.Power,
+        HardwareType.Cooler => ComponentKind.Cooling,
         _ => null,
     };
 
@@ -184,8 +186,8 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
         SensorType.Power => SensorKind.Power,
         SensorType.Voltage => SensorKind.Voltage,
         SensorType.Current => SensorKind.Current,
-        SensorType.Data => SensorKind.Memory,
-        _ => SensorKind.Unknown,
+        SensorType.Data => SensorKind.Data,
+        _ => SensorKind.Other,
     };
 
     public void Dispose()

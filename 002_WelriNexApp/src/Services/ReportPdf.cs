@@ -213,7 +213,7 @@ public static class ReportPdf
     /// </summary>
     private static string Conclusion(ScanResult scan, OverallScore overall)
     {
-        if (scan.Components.Any(p => p.Condition == ComponentCondition.Failing))
+        if (scan.Components.Any(p => p.Condition == ComponentCondition.PhysicalDefect))
             return "Há peça com defeito físico. Ver o diagnóstico abaixo.";
 
         if (overall.CapReason is not null)
@@ -346,7 +346,7 @@ public static class ReportPdf
                         {
                             HealthStatus.Critical => "#D93A2F",
                             HealthStatus.Warning => "#B57F00",
-                            HealthStatus.Healthy => "#2E8B47",
+                            HealthStatus.Ok => "#2E8B47",
                             _ => Muted
                         });
                 }

@@ -184,9 +184,9 @@ public partial class FpsMonitorViewModel : ViewModelBase
         {
             var snap = await _state.Provider.ReadSensorsAsync();
             Cpu = Format(Sensors.CpuLoad(snap), Sensors.CpuTemp(snap));
-            var gpuLoad = snap.Readings.FirstOrDefault(r => r.Kind == ComponentKind.Gpu && r.Sensor == SensorKind.Load)?.Value;
+            var gpuLoad = snap.Readings.FirstOrDefault(r => r.Kind == ComponentKind.Graphics && r.Sensor == SensorKind.Load)?.Value;
             Gpu = Format(gpuLoad, Sensors.GpuTemp(snap));
-            var used = snap.Readings.FirstOrDefault(r => r.Kind == ComponentKind.Memory && r.Sensor == SensorKind.MemoryUsed);
+            var used = snap.Readings.FirstOrDefault(r => r.Kind == ComponentKind.Memory && r.Sensor == SensorKind.Data);
             Memory = used is null ? "—" : $"{used.Value:0.0} GB";
         }
         catch { /* um sensor que falha não derruba o monitor */ }

@@ -60,7 +60,7 @@ public partial class ResultViewModel : ViewModelBase
         Headline = overall is null ? "Sem scan" : GradeScale.Label(overall.Grade);
         // Any mode other than Advanced is labelled as a quick scan.
         Subtitle = result is { IsTested: true } r
-            ? $"> {r.StartedAt:dd/MM/yyyy · HH:mm} · {(r.Mode == ScanMode.Advanced ? "SCAN COMPLETO" : "SCAN RÁPIDO")} · {r.Duration.TotalMinutes:0.#} MIN"
+            ? $"> {r.StartedAt:dd/MM/yyyy · HH:mm} · {(r.Mode == ScanMode.Full ? "SCAN COMPLETO" : "SCAN RÁPIDO")} · {r.Duration.TotalMinutes:0.#} MIN"
             : "> NENHUM SCAN AINDA";
 
         // The order sets the precedence. A cap reason wins over a defective part, which wins over
@@ -68,7 +68,7 @@ public partial class ResultViewModel : ViewModelBase
         // cap.
         Summary = overall?.CapReason is { } cap
             ? $"Nota {overall.Score:0} / 100. Limitada pela regra de segurança: {cap}."
-            : overall is not null && result is not null && result.Components.Any(c => c.Condition == ComponentCondition.Defective)
+            : overall is not null && result is not null && result.Components.Any(c => c.Condition == ComponentCondition.PhysicalDefect)
                 ? $"Nota {overall.Score:0} / 100. Há peça com defeito físico."
                 : overall is not null && result is not null && result.Causes.Count == 0
                     ? $"Nota {overall.Score:0} / 100. Nenhum problema encontrado."
@@ -145,7 +145,7 @@ public sealed class PartScoreViewModel
         // neither OK nor critical.
         Grade = parts.Select(p => p.Grade).Where(g => g.HasValue).DefaultIfEmpty().Min();
         IsOk = Grade >= WelriNex.Core.Grading.Grade.C;
-        IsCritical = Grade <= WelriNex.Core.Grading.Grade.F;
+        IsCritical = Grade <= WelriNex.Core.Grading.Grade.E;
     }
 
     public string Name { get; }

@@ -36,8 +36,3 @@ public sealed record SensorReading(
         _ => $"{Value:0.0} {Unit}"
     };
 }
-
-public enum SensorKind
-{
-    Temperature, Clock, Power, Load, Voltage, Current, Fan, Data
-}

@@ -31,4 +31,16 @@ public static class ComponentKindExtensions
         ComponentKind.Cooling => "Resfriamento",
         _ => kind.ToString(),
     };
+
+    public static string ShortLabel(this ComponentKind kind) => kind switch
+    {
+        ComponentKind.Processor => "CPU",
+        ComponentKind.Memory => "Memória",
+        ComponentKind.Motherboard => "Placa",
+        ComponentKind.Graphics => "GPU",
+        ComponentKind.Storage => "Disco",
+        ComponentKind.Power => "Fonte",
+        ComponentKind.Cooling => "Ventoinhas",
+        _ => kind.ToString()
+    };
 }

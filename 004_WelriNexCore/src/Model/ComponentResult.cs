@@ -4,36 +4,11 @@ using WelriNex.Core.Scanning;
 
 namespace WelriNex.Core.Model;
 
-public static class ComponentKindExtensions
-{
-    /// <summary>
-    /// Kinds not listed fall back to the enum member name.
-    /// </summary>
-    public static string DisplayName(this ComponentKind kind) => kind switch
-    {
-        ComponentKind.Processor => "Processador",
-        ComponentKind.Memory => "Memória",
-        ComponentKind.Motherboard => "Placa-mãe",
-        ComponentKind.Graphics => "Vídeo",
-        ComponentKind.Storage => "Armazenamento",
-        ComponentKind.Power => "Energia",
-        ComponentKind.Cooling => "Refrigeração",
-        _ => kind.ToString()
-    };
-
-    public static string ShortLabel(this ComponentKind kind) => kind switch
-    {
-        ComponentKind.Processor => "CPU",
-        ComponentKind.Memory => "Memória",
-        ComponentKind.Motherboard => "Placa",
-        ComponentKind.Graphics => "GPU",
-        ComponentKind.Storage => "Disco",
-        ComponentKind.Power => "Fonte",
-        ComponentKind.Cooling => "Ventoinhas",
-        _ => kind.ToString()
-    };
-}
-
+/// <summary>
+/// One component's evaluation within a scan. Score + Grade may be null when every attribute needed
+/// to grade it came back <see cref="HealthStatus.NotTested"/> (docs/product-spec.md §19 — scored as
+/// "nothing evaluated", not a defect). <see cref="Condition"/> is computed, never user-set.
+/// </summary>
 public sealed record ComponentResult
 {
     public required ComponentKind Kind { get; init; }

@@ -22,7 +22,7 @@ public sealed record ScanResult
     /// Overall and IsTested are recomputed from Components on every read and are not serialized.
     /// </summary>
     [JsonIgnore]
-    public OverallScore Overall => OverallScorer.Compute(Components);
+    public OverallScore? Overall => OverallScorer.Compute(Components);
     [JsonIgnore]
     public bool IsTested => Components.Any(c => c.Score.HasValue);
 
@@ -42,7 +42,7 @@ public sealed record ScanResult
                 Model = c.Name,
                 Detail = c.Detail,
                 Status = c.Kind == ComponentKind.Power && c.Headline is null
-                    ? HealthStatus.Unknown
+                    ? HealthStatus.NotTested
                     : HealthStatus.Ok
             };
 

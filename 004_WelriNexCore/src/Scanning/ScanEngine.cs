@@ -3,14 +3,6 @@ using WelriNex.Core.Model;
 
 namespace WelriNex.Core.Scanning;
 
-/// <summary>Etapas do scan, mostradas na barra de progresso.</summary>
-public enum ScanStep {
-    Identify, IdleSensors, CpuBenchmark, CpuStress, Memory, Disk, Health, Score
-}
-
-public sealed record ScanProgress(ScanStep Step, double StepFraction, string? Log = null,
-    StressSample? Sample = null);
-
 /// <summary>
 /// Orquestra o scan: identifica as peças, mede CPU, memória e disco, monitora temperatura e
 /// tensões sob carga e classifica.
@@ -128,7 +120,7 @@ public sealed class ScanEngine(IHardwareProvider provider) {
             MaxCpuTemp = Max(samples.Select(s => s.CpuTemp)),
             MaxCpuPower = Max(samples.Select(s => s.CpuPower)),
             MemoryBandwidthGbs = bandwidth,
-            ExpectedBandwidthGbs = Grading.Scoring.TheoreticalBandwidth(facts),
+            ExpectedBandwidthGbs = Scoring.TheoreticalBandwidth(facts),
             MemoryErrors = memErrors,
             MemoryTestedMb = testMb,
             DiskWriteMbs = disk?.Write,
@@ -138,9 +130,9 @@ public sealed class ScanEngine(IHardwareProvider provider) {
             Volt12Min = -Max(samples.Select(s => s.Volt12 is { } v ? -v : (double?)null)),  // menor tensão de 12 V sob carga
             MaxVrmTemp = Max([Sensors.VrmTemp(after), Sensors.VrmTemp(final)]),
             MaxGpuTemp = Max([Sensors.GpuTemp(after), Sensors.GpuTemp(final)]),
-            MaxDiskTemp = Max(Sensors.DiskTemp(final))
+            MaxDiskTemp = Max([Sensors.DiskTemp(final)])
         };
-        var (components, causes) = Grading.Scoring.Build(inventory, metrics);
+        var (components, causes) = Scoring.Build(inventory, metrics);
 
         var result = new ScanResult {
             StartedAt = started,
@@ -152,7 +144,7 @@ public sealed class ScanEngine(IHardwareProvider provider) {
             Measurements = metrics,
             Stress = samples
         };
-        progress?.Report(new ScanProgress(ScanStep.Score, 1, result.Overall is { } o ? $"Nota {o.Score:0} · classe {o.Grade}" : null));
+        progress?.Report(new ScanProgress(ScanStep.Result, 1, result.Overall is { } o ? $"Nota {o.Score:0} · classe {o.Grade}" : null));
         return result;
     }
 

@@ -339,7 +339,7 @@ public static class Scoring
             headline: m.DiskReadMbs is { } r ? $"{r:0} MB/s" : "—", caption: "leitura sequencial",
             label: f.SmartFailing ? "SMART" : null,
             note: kindName + " · disco do sistema",
-            condition: f.SmartFailing ? ComponentCondition.Error : ComponentCondition.Normal);
+            condition: f.SmartFailing ? ComponentCondition.PhysicalDefect : ComponentCondition.Normal);
     }
 
     /// <summary>Non-system disks are model + capacity + status in Basic; tested from Maniac.</summary>
