@@ -27,7 +27,7 @@ public partial class OverviewViewModel : ViewModelBase
         // so it lives as long as the state does.
         state.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(WelriNex.App.AppState.Scan)) Rebuild();
+            if (e.PropertyName == nameof(AppState.Scan)) Rebuild();
         };
         // Builds once at construction, so a scan that already exists shows at once.
         Rebuild();

@@ -23,7 +23,7 @@ public partial class ReportViewModel : ViewModelBase, IActivatablePage
         _state = state;
         // Every new scan re-renders the preview. The task is discarded because RenderPreviewAsync
         // handles its own errors.
-        state.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(WelriNex.App.AppState.Scan)) _ = RenderPreviewAsync(); };
+        state.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AppState.Scan)) _ = RenderPreviewAsync(); };
     }
 
     public static string Folder => Path.Combine(
