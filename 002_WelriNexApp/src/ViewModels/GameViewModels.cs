@@ -99,7 +99,7 @@ public sealed class GameEvaluationViewModel : ViewModelBase
     /// only leaves Header null.
     /// </summary>
     public static async Task<GameEvaluationViewModel?> LoadAsync(int appId, AppState state,
-        Action play)
+        Action? play = null)
     {
         var machine = GameServices.Profile(state);
         if (machine is null) return null;
@@ -125,10 +125,10 @@ public sealed class CheckRowViewModel
     public CheckRowViewModel(RequirementCheck c)
     {
         Item = c.Item; Minimum = c.Minimum; Recommended = c.Recommended; Yours = c.Yours;
-        StatusLabel = c.Status switch { CheckStatus.Over => "ACIMA", CheckStatus.Between => "ENTRE",
-                                        CheckStatus.Under => "ABAIXO", _ => "—" };
-        IsOk = c.Status == CheckStatus.Over; IsWarning = c.Status == CheckStatus.Between;
-        IsCritical = c.Status == CheckStatus.Under;
+        StatusLabel = c.Status switch { CheckStatus.MeetsRecommended => "ACIMA", CheckStatus.BetweenMinimumAndRecommended => "ENTRE",
+                                        CheckStatus.Below => "ABAIXO", _ => "—" };
+        IsOk = c.Status == CheckStatus.MeetsRecommended; IsWarning = c.Status == CheckStatus.BetweenMinimumAndRecommended;
+        IsCritical = c.Status == CheckStatus.Below;
     }
 }
 

@@ -170,13 +170,13 @@ public partial class ScanViewModel : ViewModelBase, IActivatablePage
     private static Dictionary<ScanStep, double> Weights(ScanOptions o) => new()
     {
         [ScanStep.Identify] = 3,
-        [ScanStep.Battery] = 2,
-        [ScanStep.SingleCore] = o.BenchmarkDuration.TotalSeconds * 2,
-        [ScanStep.Stress] = o.StressDuration.TotalSeconds,
+        [ScanStep.IdleSensors] = 2,
+        [ScanStep.CpuBenchmark] = o.BenchmarkDuration.TotalSeconds * 2,
+        [ScanStep.CpuStress] = o.StressDuration.TotalSeconds,
         [ScanStep.Memory] = o.BenchmarkDuration.TotalSeconds + o.MemoryTestMb / 100.0,
         [ScanStep.Disk] = o.DiskTestMb / 100.0,
-        [ScanStep.Radio] = 1,
-        [ScanStep.Ssh] = 0.5,
+        [ScanStep.Health] = 1,
+        [ScanStep.Result] = 0.5,
     };
 }
 

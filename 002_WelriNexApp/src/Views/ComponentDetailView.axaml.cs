@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace WelriNex.App.Views;
 
-/// <summary>Exibe o detalhe de um componente a partir do DataContext (<see cref="ViewModels.ComponentViewModel"/>).</summary>
+/// <summary>Exibe o detalhe de um componente a partir do DataContext (<see cref="ViewModels.ComponentDetailViewModel"/>).</summary>
 public partial class ComponentDetailView : UserControl
 {
     public ComponentDetailView() => InitializeComponent();

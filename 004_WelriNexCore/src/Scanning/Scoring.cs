@@ -334,7 +334,7 @@ public static class Scoring
         if (f.SmartFailing)
             causes.Add(new ProbableCause("Disco com falha no SMART", "O próprio disco está reportando falha. Risco de perder dados.", 0.95, HealthStatus.Critical) { Kind = ComponentKind.Storage, Fix = "Fazer backup imediatamente e trocar o disco." });
 
-        // A SMART failure sets condition Error, so the band is Critical even with a fast read.
+        // A SMART failure sets condition PhysicalDefect, so the band is Critical even with a fast read.
         return Tested(c, score, metrics,
             headline: m.DiskReadMbs is { } r ? $"{r:0} MB/s" : "—", caption: "leitura sequencial",
             label: f.SmartFailing ? "SMART" : null,

@@ -1,0 +1,83 @@
+// Stand-in for QuestPDF (not the real library): a small layout engine that draws through
+// SkiaSharp. It holds only what WelriNexApp's ReportPdf and ReportViewModel call.
+
+using SkiaSharp;
+
+namespace QuestPDF.Drawing;
+
+public static class FontManager
+{
+    static readonly List<SKTypeface> Registered = [];
+    static readonly Dictionary<(string?, int), SKTypeface> Matched = [];
+    static readonly Dictionary<(SKTypeface, int, int), SKTypeface> Fallbacks = [];
+    static readonly Lock Gate = new();
+
+    /// <summary>
+    /// Reads the whole stream now (the caller may dispose it right after) and keeps the typeface
+    /// under the family name stored inside the font.
+    /// </summary>
+    public static void RegisterFontFromStream(Stream stream)
+    {
+        using var copy = new MemoryStream();
+        stream.CopyTo(copy);
+        using var data = SKData.CreateCopy(copy.ToArray());
+        var typeface = SKTypeface.FromData(data)
+            ?? throw new ArgumentException("The stream does not hold a font SkiaSharp can read.", nameof(stream));
+        lock (Gate)
+        {
+            Registered.Add(typeface);
+            Matched.Clear();
+            Fallbacks.Clear();
+        }
+    }
+
+    /// <summary>
+    /// The registered face of <paramref name="family"/> whose weight is closest to
+    /// <paramref name="weight"/>; otherwise whatever the system matches; otherwise Skia's default.
+    /// </summary>
+    internal static SKTypeface Resolve(string? family, int weight)
+    {
+        lock (Gate)
+        {
+            if (!Matched.TryGetValue((family, weight), out var typeface))
+                Matched[(family, weight)] = typeface = Match(family, weight);
+            return typeface;
+        }
+    }
+
+    /// <summary>A face that has a glyph for <paramref name="codepoint"/>, preferring <paramref name="primary"/>.</summary>
+    internal static SKTypeface ForCharacter(SKTypeface primary, int codepoint, int weight)
+    {
+        if (codepoint < 0x20 || primary.ContainsGlyph(codepoint)) return primary;
+        lock (Gate)
+        {
+            if (!Fallbacks.TryGetValue((primary, codepoint, weight), out var typeface))
+                Fallbacks[(primary, codepoint, weight)] = typeface = Fallback(primary, codepoint, weight);
+            return typeface;
+        }
+    }
+
+    static SKFontStyle Style(int weight) =>
+        new(weight, (int)SKFontStyleWidth.Normal, SKFontStyleSlant.Upright);
+
+    static SKTypeface Match(string? family, int weight)
+    {
+        var registered = Registered
+            .Where(t => string.Equals(t.FamilyName, family, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(t => Math.Abs(t.FontWeight - weight))
+            .ThenByDescending(t => t.FontWeight)
+            .FirstOrDefault();
+
+        return registered
+               ?? (family is null ? null : SKFontManager.Default.MatchFamily(family, Style(weight)))
+               ?? SKFontManager.Default.MatchFamily(null, Style(weight))
+               ?? SKTypeface.Default;
+    }
+
+    static SKTypeface Fallback(SKTypeface primary, int codepoint, int weight) =>
+        Registered.Where(t => t.ContainsGlyph(codepoint))
+            .OrderBy(t => Math.Abs(t.FontWeight - weight))
+            .FirstOrDefault()
+        ?? SKFontManager.Default.MatchCharacter(primary.FamilyName, Style(weight), null, codepoint)
+        ?? primary;
+}
