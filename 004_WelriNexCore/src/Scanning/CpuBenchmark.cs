@@ -10,6 +10,7 @@ namespace WelriNex.Core.Scanning;
 public static class CpuBenchmark {
     // Each unit is worth this many points per second, so a unit that takes 1 ms gives 1000 pts.
     private const double PointsPerUnit = 1.0;
+    private static double _sink;
 
     /// <summary>Trabalho em uma thread pelo tempo pedido; devolve os pontos.</summary>
     public static double SingleThread(TimeSpan duration, CancellationToken ct)
@@ -83,6 +84,7 @@ public static class CpuBenchmark {
             x ^= x << 17;
             acc += Math.Sqrt(i) / (1 + (x & 0xFF));
         }
-        if (acc < 0 || x == 0) throw new InvalidOperationException("benchmark arithmetic failed");
+        // Kept where the JIT must compute it, so the loop is never optimized away.
+        Volatile.Write(ref _sink, acc + x);
     }
 }
