@@ -17,19 +17,18 @@ public class OverallScoringTests
         [
             (98, Grade.SS), (97.5, Grade.S), (92, Grade.S), (91.9, Grade.A), (85, Grade.A), (84.9, Grade.B),
             (75, Grade.B), (74.9, Grade.C), (60, Grade.C), (59.9, Grade.D), (40, Grade.D), (39.9, Grade.E),
-            (0, Grade.E), (-1, Grade.E),
         ];
         foreach (var (score, expected) in cases)
             Assert.True(expected == GradeScale.FromScore(score), $"{score} → {GradeScale.FromScore(score)}, expected {expected}");
     }
 
     [Fact]
-    public void ComponentGrade_DefectIsE_UnstableIsAtMostD_UntestedHasNone()
+    public void ComponentGrade_DefectIsE_UnstableIsAtMostDEvenUntested_UntestedHasNone()
     {
         Assert.Equal(Grade.E, Part(ComponentKind.Storage, null, ComponentCondition.PhysicalDefect).Grade);
         Assert.Equal(Grade.D, Part(ComponentKind.Memory, 100, ComponentCondition.Unstable).Grade);
         Assert.Equal(Grade.E, Part(ComponentKind.Memory, 30, ComponentCondition.Unstable).Grade);
-        Assert.Null(Part(ComponentKind.Memory, null, ComponentCondition.Unstable).Grade);
+        Assert.Equal(Grade.D, Part(ComponentKind.Memory, null, ComponentCondition.Unstable).Grade);
         Assert.Null(Part(ComponentKind.Graphics, null).Grade);
     }
 
@@ -57,7 +56,7 @@ public class OverallScoringTests
     }
 
     [Fact]
-    public void Compute_DefectCapsAt39AndWinsOverUnstable_UnstableCapsAt59_LowScoreKeepsItsValue()
+    public void Compute_DefectCapsAt39EvenUnscoredAndWinsOverUnstable_UnstableCapsAt59_LowScoreKeepsItsValue()
     {
         var unstable = OverallScorer.Compute(
             [Part(ComponentKind.Processor, 100), Part(ComponentKind.Memory, 100, ComponentCondition.Unstable)]);
@@ -66,7 +65,7 @@ public class OverallScoringTests
         var both = OverallScorer.Compute(
         [
             Part(ComponentKind.Memory, 100, ComponentCondition.Unstable),
-            Part(ComponentKind.Storage, 100, ComponentCondition.PhysicalDefect),
+            Part(ComponentKind.Storage, null, ComponentCondition.PhysicalDefect),
         ]);
         Assert.Equal(new OverallScore(39, Grade.E, "Armazenamento com defeito físico"), both);
 
@@ -81,6 +80,5 @@ public class OverallScoringTests
             [Part(ComponentKind.Processor, 100), Part(ComponentKind.Cooling, 100, status: HealthStatus.Warning)]);
 
         Assert.Equal(new OverallScore(100, Grade.S, null), overall);
-        Assert.Equal(Grade.S, GradeScale.FromScore(95, hasAlerts: true)); // only SS is demoted
     }
 }

@@ -77,4 +77,12 @@ public class ScoringTests
             (faulty.Score!.Value, faulty.Condition, faulty.Status, faulty.StatusLabel, faulty.Grade!.Value));
         Assert.Equal("Erro de memória detectado", Assert.Single(causes).Title);
     }
+
+    [Theory]
+    [InlineData("Intel Core i9-10900K", 2)]
+    [InlineData("Intel Core i9-10980XE", 4)]
+    [InlineData("Intel Core i7-6820HQ", 2)]
+    [InlineData("Intel Core i7-5820K", 4)]
+    public void MemoryChannelsCountOnlyQuadChannelParts(string cpu, int expected) =>
+        Assert.Equal(expected, Scoring.MemoryChannelsFor(cpu));
 }

@@ -374,11 +374,11 @@ public static class ReportPdf
     }
 
     /// <summary>
-    /// S and A share the same color. Any grade not listed falls through to red.
+    /// SS, S and A share the same gold. Anything else falls through to red.
     /// </summary>
     private static string Hex(Grade grade) => grade switch
     {
-        Grade.S or Grade.A => "#D99A00",
+        Grade.SS or Grade.S or Grade.A => "#D99A00",
         Grade.B => "#2E8B47",
         Grade.C => "#7E9A1E",
         Grade.D => "#D97A12",

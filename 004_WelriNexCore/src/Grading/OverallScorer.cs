@@ -46,9 +46,10 @@ public static class OverallScorer
     /// </summary>
     public static OverallScore? Compute(IEnumerable<ComponentResult> components)
     {
-        // Unscored components drop out here entirely. They add nothing to weightedSum or
-        // totalWeight, and their Condition is never checked for the caps below.
-        var scored = components.Where(c => c.Score.HasValue).ToList();
+        // Unscored components add nothing to weightedSum or totalWeight, but their Condition still
+        // counts for the caps below.
+        var all = components.ToList();
+        var scored = all.Where(c => c.Score.HasValue).ToList();
         if (scored.Count == 0)
         {
             return null;
@@ -70,8 +71,8 @@ public static class OverallScorer
         // 71.58, which rounds to 72.
         var score = Math.Round(weightedSum / totalWeight);
         string? capReason = null;
-        var defective = scored.FirstOrDefault(c => c.Condition == ComponentCondition.PhysicalDefect);
-        var unstable = scored.FirstOrDefault(c => c.Condition == ComponentCondition.Unstable);
+        var defective = all.FirstOrDefault(c => c.Condition == ComponentCondition.PhysicalDefect);
+        var unstable = all.FirstOrDefault(c => c.Condition == ComponentCondition.Unstable);
         // The defect check runs first, so it wins over instability. A score already at or under
         // the cap keeps its value and leaves capReason null. Only the first matching component is
         // named.

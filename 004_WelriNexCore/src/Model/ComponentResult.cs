@@ -38,15 +38,15 @@ public sealed record ComponentResult
     public Grade? Grade => Condition switch
     {
         ComponentCondition.PhysicalDefect => Grading.Grade.E,
-        ComponentCondition.Unstable when Score is double u => Min(GradeScale.FromScore(u, HasAlert), Grading.Grade.D),
+        ComponentCondition.Unstable => Score is double u ? Min(GradeScale.FromScore(u, HasAlert), Grading.Grade.D) : Grading.Grade.D,
         _ when Score is double s => GradeScale.FromScore(s, HasAlert),
         _ => null
     };
 
     /// <summary>
     /// Returns whichever grade has the lower enum value. Grade uses it to cap an Unstable component
-    /// against D. An Unstable component with no Score still gets no grade, while PhysicalDefect
-    /// gets E even when untested.
+    /// against D. An Unstable component with no Score gets D, as PhysicalDefect gets E even when
+    /// untested.
     /// </summary>
     private static Grade Min(Grade a, Grade b) => a >= b ? b : a;
 }

@@ -94,7 +94,7 @@ public static class Scoring
     ///
     /// Consumer CPUs are dual channel no matter how many slots the board has:
     /// filling a third DIMM slot does not make a third channel. Only quad
-    /// channel parts (X-series, Xeon E5/E7/W) get more.
+    /// channel parts (X-series, Xeon E5/E7/W, Threadripper) get more.
     /// </summary>
     public static int MemoryChannelsFor(string cpuName)
     {
@@ -104,8 +104,9 @@ public static class Scoring
         if (name.Contains("XEON") && (name.Contains("E5-") || name.Contains("E7-") || name.Contains("W-2") || name.Contains("GOLD") || name.Contains("SILVER")))
             return 4;
 
-        // Matches "I7-" followed by 58, 59, 68, 69, 78 or 79 and two more digits.
-        if (name.Contains("THREADRIPPER") || System.Text.RegularExpressions.Regex.IsMatch(name, @"I7-(58|59|68|69|78|79)\d\d") || name.Contains("I9-79") || name.Contains("I9-109"))
+        // Matches "I7-" followed by 58, 59, 68, 69, 78 or 79, two more digits and K or X, or
+        // "I9-79" / "I9-109" with two more digits and X.
+        if (name.Contains("THREADRIPPER") || System.Text.RegularExpressions.Regex.IsMatch(name, @"I7-(58|59|68|69|78|79)\d\d[KX]|I9-(79|109)\d\dX"))
             return 4;
 
         // Every other name, including an empty one, gets 2 channels.
