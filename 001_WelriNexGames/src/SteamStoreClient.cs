@@ -16,9 +16,9 @@ namespace WelriNex.Games;
 /// the network, so an evaluation seen once opens again offline.
 /// </para>
 /// <para>
-/// The store's address comes from <c>WELRINEX_STEAM_STORE</c> when set (a
-/// stand-in such as <c>stubs/steam-store/server.py</c>), else the public store.
-/// It is read on every call, so it can change while the program runs.
+/// The store's address comes from <c>WELRINEX_STEAM_STORE</c> when set, else
+/// the public store. It is read on every call, so it can change while the
+/// program runs.
 /// </para>
 /// </summary>
 public sealed class SteamStoreClient(HttpClient http, string cacheDirectory)
@@ -136,8 +136,7 @@ public sealed class SteamStoreClient(HttpClient http, string cacheDirectory)
             using var response = await http.GetAsync((Override ?? PublicStore) + pathAndQuery);
             return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : null;
         }
-        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException
-                                       or InvalidOperationException or UriFormatException)
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             return null;
         }
@@ -162,23 +161,16 @@ public sealed class SteamStoreClient(HttpClient http, string cacheDirectory)
         }
     }
 
-    /// <summary>
-    /// Writes through a unique temp file and a move, so two evaluations of the same
-    /// title at once never leave a half-written cache file. A failed write only
-    /// costs the offline copy.
-    /// </summary>
+    /// <summary>A failed write only costs the offline copy.</summary>
     private void TryWrite(string file, string json)
     {
-        var temp = $"{file}.{Guid.NewGuid():N}.tmp";
         try
         {
             Directory.CreateDirectory(cacheDirectory);
-            File.WriteAllText(temp, json);
-            File.Move(temp, file, overwrite: true);
+            File.WriteAllText(file, json);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            try { File.Delete(temp); } catch (Exception) { }
         }
     }
 }

@@ -3,7 +3,14 @@ using WelriNex.Core.Grading;
 namespace WelriNex.Games;
 
 /// <summary>Veredito de uma linha de requisito: abaixo do mínimo, entre mínimo e recomendado, ou acima.</summary>
-public enum CheckStatus { Unknown, Below, BetweenMinimumAndRecommended, MeetsMinimum, MeetsRecommended }
+public enum CheckStatus
+{
+    Unknown,
+    Below,
+    BetweenMinimumAndRecommended,
+    MeetsMinimum,
+    MeetsRecommended
+}
 
 /// <summary>
 /// Uma linha da tabela comparativa (item · mínimo · recomendado · sua máquina · veredito).

@@ -6,14 +6,12 @@ namespace LibreHardwareMonitor.Hardware;
 
 public enum HardwareType
 {
-    Motherboard, SuperIO, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Network, Cooler,
-    EmbeddedController, Psu, Battery,
+    Motherboard, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Cooler, Psu,
 }
 
 public enum SensorType
 {
-    Voltage, Current, Power, Clock, Temperature, Load, Frequency, Fan, Flow, Control, Level, Factor,
-    Data, SmallData, Throughput, TimeSpan, Energy, Noise,
+    Voltage, Current, Power, Clock, Temperature, Load, Fan, Data, SmallData,
 }
 
 public interface IVisitor
@@ -44,18 +42,14 @@ public interface IHardware : IElement
     void Update();
 }
 
-public interface ISensor : IElement
+public interface ISensor
 {
     string Name { get; }
     SensorType SensorType { get; }
     float? Value { get; }
 }
 
-public interface IParameter : IElement
-{
-    string Name { get; }
-    float Value { get; }
-}
+public interface IParameter;
 
 /// <summary>The machine's hardware tree; the stand-in finds none.</summary>
 public class Computer : IComputer

@@ -9,7 +9,6 @@ Serves, on 127.0.0.1 only:
     /api/storesearch/?term=...        search over catalogue.json (case/accent folded)
     /api/appdetails?appids=ID         {"ID": {"success": true, "data": {...}}}
     /apps/ID/header.jpg               blank placeholder image (a PNG, whatever the name)
-    /apps/ID/capsule_231x87.jpg       same, small (the search's tiny_image)
 The catalogue is invented for this stand-in; it is not store data.
 """
 import json
@@ -44,7 +43,7 @@ def png(width, height, rgb=(0x2B, 0x2F, 0x36)):
             + chunk(b"IEND", b""))
 
 
-IMAGES = {"header.jpg": png(460, 215), "capsule_231x87.jpg": png(231, 87)}
+HEADER = png(460, 215)
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -56,15 +55,11 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(body)
+        self.wfile.write(body)
 
     def send_json(self, value, status=200):
         body = json.dumps(value, ensure_ascii=False).encode("utf-8")
         self.send(status, body, "application/json; charset=utf-8")
-
-    def do_HEAD(self):
-        self.do_GET()
 
     def do_GET(self):
         url = urlsplit(self.path)
@@ -74,24 +69,20 @@ class Handler(BaseHTTPRequestHandler):
             self.search(query.get("term", [""])[0])
         elif parts == ["api", "appdetails"]:
             self.details(query.get("appids", [""])[0].split(",")[0].strip())
-        elif len(parts) == 3 and parts[0] == "apps" and parts[1] in CATALOGUE and parts[2] in IMAGES:
-            self.send(200, IMAGES[parts[2]], "image/png")
+        elif parts[2:] == ["header.jpg"] and parts[0] == "apps" and parts[1] in CATALOGUE:
+            self.send(200, HEADER, "image/png")
         else:
             self.send_json({"error": "not found"}, 404)
 
     def search(self, term):
         needle = fold(term.strip())
-        items = [{"type": "app", "name": app["name"], "id": int(app_id),
-                  "tiny_image": f"{self.base()}/apps/{app_id}/capsule_231x87.jpg",
-                  "platforms": app.get("platforms", {})}
+        items = [{"type": "app", "name": app["name"], "id": int(app_id)}
                  for app_id, app in CATALOGUE.items()
                  if needle and needle in fold(app["name"])]
-        self.send_json({"total": len(items), "items": items})
+        self.send_json({"items": items})
 
     def details(self, app_id):
-        if not app_id:
-            self.send_json(None)  # the store answers a bare null without appids
-        elif app_id not in CATALOGUE:
+        if app_id not in CATALOGUE:
             self.send_json({app_id: {"success": False}})
         else:
             data = {"type": "game", "steam_appid": int(app_id), **CATALOGUE[app_id],

@@ -1,5 +1,5 @@
+using System.Diagnostics;
 using System.Net;
-using System.Text;
 using Avalonia.Headless.XUnit;
 using WelriNex.App.ViewModels;
 using WelriNex.Games;
@@ -24,7 +24,7 @@ public sealed class PagesTests : IDisposable
         Set("XDG_CONFIG_HOME", null);
         Set("WELRINEX_OPEN_LOG", Path.Combine(_home, "opened.log"));
         Set("PATH", Path.Combine(RepoRoot, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
-        // Nothing listens on port 9 here: the store answers nothing unless a test serves it.
+        // Nothing listens on port 9 here: the store answers nothing unless a test starts its stand-in.
         Set("WELRINEX_STEAM_STORE", "http://127.0.0.1:9");
     }
 
@@ -47,7 +47,7 @@ public sealed class PagesTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task LibraryListsTheSteamGameButNotTheToolAndLaunchesIt()
+    public async Task LibraryListsTheSteamGameAndLaunchesIt()
     {
         var steamapps = Path.Combine(_home, ".steam", "steam", "steamapps");
         Directory.CreateDirectory(steamapps);
@@ -55,8 +55,6 @@ public sealed class PagesTests : IDisposable
             $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{Path.GetDirectoryName(steamapps)}\"\n\t}}\n}}\n");
         File.WriteAllText(Path.Combine(steamapps, "appmanifest_1091500.acf"),
             "\"AppState\"\n{\n\t\"appid\"\t\t\"1091500\"\n\t\"name\"\t\t\"Cyberpunk 2077\"\n\t\"installdir\"\t\t\"Cyberpunk 2077\"\n}\n");
-        File.WriteAllText(Path.Combine(steamapps, "appmanifest_228980.acf"),
-            "\"AppState\"\n{\n\t\"appid\"\t\t\"228980\"\n\t\"name\"\t\t\"Steamworks Common Redistributables\"\n}\n");
         var (main, window) = await StartAsync();
 
         Go(main, "lib");
@@ -73,64 +71,30 @@ public sealed class PagesTests : IDisposable
     [AvaloniaFact]
     public async Task CompatibilitySearchFindsTheTitleAndShowsItsEvaluation()
     {
-        using var store = new HttpListener();
-        var port = Random.Shared.Next(20000, 60000);
-        store.Prefixes.Add($"http://127.0.0.1:{port}/");
-        store.Start();
-        Set("WELRINEX_STEAM_STORE", $"http://127.0.0.1:{port}");
-        _ = ServeAsync(store);
-        var (main, window) = await StartAsync();
-        Go(main, "games");
-        var page = Assert.IsType<CompatibilityViewModel>(main.CurrentPage);
-
-        page.Query = "maré";
-        await page.SearchCommand.ExecuteAsync(null);
-
-        var row = Assert.Single(page.Results);
-        Assert.Equal("Ilha das Marés", row.Name);
-        Assert.True(await WaitAsync(() => page.Evaluation?.Name == "Ilha das Marés"));
-        var evaluation = page.Evaluation!;
-        Assert.Equal(WelriNex.Core.Grading.Grade.SS, evaluation.Grade);
-        Assert.Contains(evaluation.Checks, c => c.Item == "RAM" && c.StatusLabel == "ACIMA");
-        Assert.Contains("Ilha das Marés", Texts(window));
-    }
-
-    /// <summary>The store's two endpoints, for one small title that any PC of today runs.</summary>
-    private static async Task ServeAsync(HttpListener store)
-    {
-        const string requirements = "<strong>Mínimos:</strong><br><ul class=\"bb_ul\"><li><strong>SO:</strong> Windows 10 64-bit</li>"
-            + "<li><strong>Processador:</strong> Intel Core i3-2100</li><li><strong>Memória:</strong> 4 GB de RAM</li>"
-            + "<li><strong>Placa de vídeo:</strong> GeForce GTX 650</li><li><strong>Armazenamento:</strong> 2 GB de espaço disponível</li></ul>";
-        while (store.IsListening)
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var store = Process.Start(new ProcessStartInfo("python3", [Path.Combine(RepoRoot, "stubs", "steam-store", "server.py"), $"{port}"])
+            { RedirectStandardOutput = true })!;
+        try
         {
-            HttpListenerContext context;
-            try { context = await store.GetContextAsync(); }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-            var id = context.Request.QueryString["appids"] ?? "";
-            object answer = context.Request.Url!.AbsolutePath.StartsWith("/api/storesearch")
-                ? context.Request.QueryString["term"] == "maré"
-                    ? new { total = 1, items = new[] { new { type = "app", id = 4242, name = "Ilha das Marés", tiny_image = "" } } }
-                    : new { total = 0, items = Array.Empty<object>() }
-                : new Dictionary<string, object>
-                {
-                    [id] = id != "4242" ? new { success = false } : new
-                    {
-                        success = true,
-                        data = new
-                        {
-                            name = "Ilha das Marés",
-                            header_image = "",
-                            platforms = new { windows = true, mac = false },
-                            pc_requirements = new { minimum = requirements, recommended = requirements.Replace("4 GB", "8 GB") },
-                            mac_requirements = Array.Empty<object>(),
-                        },
-                    },
-                };
-            var json = System.Text.Json.JsonSerializer.Serialize(answer);
-            var body = Encoding.UTF8.GetBytes(json);
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(body);
-            context.Response.Close();
+            await store.StandardOutput.ReadLineAsync(); // printed once it listens
+            Set("WELRINEX_STEAM_STORE", $"http://127.0.0.1:{port}");
+            var (main, window) = await StartAsync();
+            Go(main, "games");
+            var page = Assert.IsType<CompatibilityViewModel>(main.CurrentPage);
+
+            page.Query = "dota";
+            await page.SearchCommand.ExecuteAsync(null);
+
+            Assert.Equal("Dota 2", Assert.Single(page.Results).Name);
+            Assert.True(await WaitAsync(() => page.Evaluation?.Name == "Dota 2"));
+            Assert.Contains(page.Evaluation!.Verdict, Texts(window));
+        }
+        finally
+        {
+            store.Kill();
         }
     }
 

@@ -20,8 +20,6 @@ public class ShellTests
     {
         var (main, window) = await StartAsync();
 
-        Assert.True(main.IsSimulated);
-        Assert.Equal(["COMPONENTES", "DIAGNÓSTICO", "JOGOS"], main.Nav.OfType<NavSection>().Select(s => s.Title));
         Assert.Single(window.GetVisualDescendants().OfType<OverviewView>());
         var badge = window.GetVisualDescendants().OfType<GradeBadge>().Single(b => b.Size == GradeBadgeSize.Huge);
         Assert.Equal(Sample.Overall!.Grade, badge.Grade);

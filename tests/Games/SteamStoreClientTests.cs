@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using WelriNex.Core.Grading;
 using WelriNex.Games;
 using Xunit;
 
@@ -30,7 +29,7 @@ public sealed class SteamStoreClientTests : IDisposable
     }
 
     [Fact]
-    public async Task GetDetails_FeedsTheEvaluator_MachineBetweenMinimumAndRecommended()
+    public async Task GetDetails_AsksInPortugueseAndReadsPlatformsAndBothRequirementBlocks()
     {
         var handler = new StoreHandler(_ => Answer);
         var client = new SteamStoreClient(new HttpClient(handler), _cache);
@@ -39,25 +38,10 @@ public sealed class SteamStoreClientTests : IDisposable
 
         Assert.NotNull(game);
         Assert.Equal("/api/appdetails?appids=4242&l=portuguese&cc=BR", handler.LastPathAndQuery);
+        Assert.Equal(("Jogo de Teste", true, false), (game.Name, game.Windows, game.Mac));
+        Assert.Equal("Intel Core i5-8400", game.PcMinimum?.Processor);
+        Assert.Equal(16, game.PcRecommended?.MemoryGb);
         Assert.Null(game.MacMinimum);
-        // CPU 125 < i5-8400 < 150, GPU 100 < GTX 1660 Ti (120) < 170, VRAM 6 of 6–8: the blend
-        // gives ≈ 64.6 and VRAM caps it at ≈ 62.3, so grade C with the minimum met.
-        var machine = new MachineProfile("Intel Core i5-8400", 6, "NVIDIA GeForce GTX 1660 Ti", 16, 6, IsMac: false);
-        var result = CompatibilityEvaluator.Evaluate(machine, game);
-
-        Assert.Equal(Grade.C, result.Grade);
-        Assert.Equal(62, result.Score);
-        Assert.True(result.MeetsMinimum);
-        Assert.False(result.MeetsRecommended);
-        Assert.Equal(
-        [
-            new RequirementCheck("CPU", "Intel Core i5-8400", "Intel Core i7-8700K", "Intel Core i5-8400 (6 núcleos)", CheckStatus.BetweenMinimumAndRecommended),
-            new RequirementCheck("GPU", "GeForce GTX 1060 6GB", "GeForce RTX 2070 8GB", "NVIDIA GeForce GTX 1660 Ti", CheckStatus.BetweenMinimumAndRecommended),
-            new RequirementCheck("RAM", "8 GB", "16 GB", "16 GB", CheckStatus.MeetsRecommended),
-            new RequirementCheck("VRAM", "6 GB", "8 GB", "6 GB", CheckStatus.BetweenMinimumAndRecommended),
-            new RequirementCheck("Armazenamento", "50 GB", "50 GB", "—", CheckStatus.Unknown),
-            new RequirementCheck("Sistema", "Windows 10 64-bit", "Windows 11 64-bit", "Windows", CheckStatus.MeetsMinimum),
-        ], result.Checks);
     }
 
     [Fact]

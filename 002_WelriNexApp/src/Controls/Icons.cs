@@ -3,8 +3,7 @@ using Avalonia.Media;
 namespace WelriNex.App.Controls;
 
 /// <summary>
-/// Ícones da navegação lateral, pela chave do item. A arte final não veio: cada chave tem uma
-/// geometria simples de marcação.
+/// Ícones da navegação lateral, pela chave do item: cada chave tem uma geometria simples.
 /// </summary>
 public static class Icons
 {

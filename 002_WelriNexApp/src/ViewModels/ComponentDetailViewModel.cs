@@ -215,7 +215,7 @@ public sealed class MetricRowViewModel
 /// <summary>Uma leitura ao vivo: tipo do sensor, rótulo e valor já formatado.</summary>
 public sealed class SensorRowViewModel
 {
-    public SensorRowViewModel(SensorReading r, bool withComponent = false)
+    public SensorRowViewModel(SensorReading r, bool withComponent)
     {
         Kind = r.Sensor switch
         {

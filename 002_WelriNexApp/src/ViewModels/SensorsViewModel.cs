@@ -20,7 +20,7 @@ public partial class SensorsViewModel : ViewModelBase, IActivatablePage
     }
 
     /// <summary>Falso quando a lista vai dentro de outra tela, que já tem o seu título.</summary>
-    public bool ShowHeader { get; init; } = true;
+    public bool ShowHeader { get; init; }
 
     [ObservableProperty] public partial IReadOnlyList<SensorReading> Readings { get; private set; } = [];
 

@@ -8,18 +8,16 @@ namespace WelriNex.Core.Scanning;
 /// multi ÷ single é o ganho multi-núcleo que a métrica do processador mostra.
 /// </summary>
 public static class CpuBenchmark {
-    // Each unit is worth this many points per second, so a unit that takes 1 ms gives 1000 pts.
-    private const double PointsPerUnit = 1.0;
     private static double _sink;
 
     /// <summary>Trabalho em uma thread pelo tempo pedido; devolve os pontos.</summary>
     public static double SingleThread(TimeSpan duration, CancellationToken ct)
-        => Units(duration, ct) / duration.TotalSeconds * PointsPerUnit;
+        => Units(duration, ct) / duration.TotalSeconds;
 
     /// <summary>O mesmo trabalho em todos os processadores lógicos ao mesmo tempo.</summary>
     public static double MultiThread(TimeSpan duration, CancellationToken ct) {
         long[] counts = RunOnAll(duration, null, ct);
-        return counts.Sum() / duration.TotalSeconds * PointsPerUnit;
+        return counts.Sum() / duration.TotalSeconds;
     }
 
     /// <summary>
@@ -61,9 +59,9 @@ public static class CpuBenchmark {
                 ct.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(Math.Min(1000, Math.Max(1, (duration - clock.Elapsed).TotalMilliseconds))));
                 ct.ThrowIfCancellationRequested();
                 double seconds = clock.Elapsed.TotalSeconds;
-                long total = counts.Sum(c => Interlocked.Read(ref c));
+                long total = counts.Sum();
                 if (sample is not null && seconds > lastSeconds)
-                    sample(seconds, (total - lastTotal) / (seconds - lastSeconds) * PointsPerUnit);
+                    sample(seconds, (total - lastTotal) / (seconds - lastSeconds));
                 lastSeconds = seconds;
                 lastTotal = total;
             }

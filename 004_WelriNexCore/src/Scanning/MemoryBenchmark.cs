@@ -10,7 +10,6 @@ public static class MemoryBenchmark {
     public static double Bandwidth(TimeSpan duration, CancellationToken ct) {
         var source = new byte[BufferMb * 1024 * 1024];
         var target = new byte[source.Length];
-        Random.Shared.NextBytes(source.AsSpan(0, 4096));
         var clock = Stopwatch.StartNew();
         long bytes = 0;
         do {

@@ -47,31 +47,27 @@ public sealed class SimulatedHardwareProvider : IHardwareProvider
     {
         ct.ThrowIfCancellationRequested();
         var (load, fast, heat) = Sample();
-        // Jitter of ±0.3 keeps idle readings from looking frozen on screen.
-        double J() => (Random.Shared.NextDouble() - 0.5) * 0.6;
         double used = Math.Min(MemoryGb * 0.95, 5.4 + Environment.WorkingSet / Gb);
         double clock = 2950 + 1500 * fast - 60 * heat;
 
         var readings = new List<SensorReading>
         {
-            new(ComponentKind.Processor, Cpu, SensorKind.Temperature, "Core (Tctl/Tdie)", 36 + 36 * heat + J()),
-            new(ComponentKind.Processor, Cpu, SensorKind.Power, "Package", 24 + 52 * fast + J()),
-            new(ComponentKind.Processor, Cpu, SensorKind.Load, "CPU Total", Math.Clamp(100 * load + J(), 0, 100)),
-            new(ComponentKind.Processor, Cpu, SensorKind.Clock, "Bus Speed", 100),
+            new(ComponentKind.Processor, Cpu, SensorKind.Temperature, "Core (Tctl/Tdie)", 36 + 36 * heat),
+            new(ComponentKind.Processor, Cpu, SensorKind.Power, "Package", 24 + 52 * fast),
+            new(ComponentKind.Processor, Cpu, SensorKind.Load, "CPU Total", 100 * load),
             new(ComponentKind.Motherboard, Board, SensorKind.Voltage, "+12V", 12.096 - 0.084 * fast),
-            new(ComponentKind.Motherboard, Board, SensorKind.Temperature, "VRM MOS", 38 + 30 * heat + J()),
-            new(ComponentKind.Graphics, Gpu, SensorKind.Load, "GPU Core", 3 + 4 * fast + J()),
-            new(ComponentKind.Graphics, Gpu, SensorKind.Temperature, "GPU Core", 40 + 6 * heat + J()),
+            new(ComponentKind.Motherboard, Board, SensorKind.Temperature, "VRM MOS", 38 + 30 * heat),
+            new(ComponentKind.Graphics, Gpu, SensorKind.Load, "GPU Core", 3 + 4 * fast),
+            new(ComponentKind.Graphics, Gpu, SensorKind.Temperature, "GPU Core", 40 + 6 * heat),
             new(ComponentKind.Storage, SystemDisk, SensorKind.Temperature, "Temperature", 38 + 7 * heat),
             new(ComponentKind.Storage, DataDisk, SensorKind.Temperature, "Temperature", 33 + 3 * heat),
             // Memory Used must stay the first Data reading: the FPS overlay shows the first one.
             new(ComponentKind.Memory, "Memória", SensorKind.Load, "Memory", used / MemoryGb * 100),
             new(ComponentKind.Memory, "Memória", SensorKind.Data, "Memory Used", used),
-            new(ComponentKind.Memory, "Memória", SensorKind.Data, "Memory Available", MemoryGb - used),
             new(ComponentKind.Cooling, Board, SensorKind.Fan, "CPU Fan", 620 + 900 * heat),
         };
         for (var core = 1; core <= 6; core++)
-            readings.Add(new(ComponentKind.Processor, Cpu, SensorKind.Clock, $"Core #{core}", clock - 15 * core + 10 * J()));
+            readings.Add(new(ComponentKind.Processor, Cpu, SensorKind.Clock, $"Core #{core}", clock - 15 * core));
         return Task.FromResult(new SensorSnapshot(DateTimeOffset.Now, readings));
     }
 
