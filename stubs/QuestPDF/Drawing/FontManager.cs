@@ -8,8 +8,6 @@ namespace QuestPDF.Drawing;
 public static class FontManager
 {
     static readonly List<SKTypeface> Registered = [];
-    static readonly Dictionary<(string?, int), SKTypeface> Matched = [];
-    static readonly Dictionary<(SKTypeface, int, int), SKTypeface> Fallbacks = [];
     static readonly Lock Gate = new();
 
     /// <summary>
@@ -23,12 +21,7 @@ public static class FontManager
         using var data = SKData.CreateCopy(copy.ToArray());
         var typeface = SKTypeface.FromData(data)
             ?? throw new ArgumentException("The stream does not hold a font SkiaSharp can read.", nameof(stream));
-        lock (Gate)
-        {
-            Registered.Add(typeface);
-            Matched.Clear();
-            Fallbacks.Clear();
-        }
+        lock (Gate) Registered.Add(typeface);
     }
 
     /// <summary>
@@ -37,24 +30,14 @@ public static class FontManager
     /// </summary>
     internal static SKTypeface Resolve(string? family, int weight)
     {
-        lock (Gate)
-        {
-            if (!Matched.TryGetValue((family, weight), out var typeface))
-                Matched[(family, weight)] = typeface = Match(family, weight);
-            return typeface;
-        }
+        lock (Gate) return Match(family, weight);
     }
 
     /// <summary>A face that has a glyph for <paramref name="codepoint"/>, preferring <paramref name="primary"/>.</summary>
     internal static SKTypeface ForCharacter(SKTypeface primary, int codepoint, int weight)
     {
         if (codepoint < 0x20 || primary.ContainsGlyph(codepoint)) return primary;
-        lock (Gate)
-        {
-            if (!Fallbacks.TryGetValue((primary, codepoint, weight), out var typeface))
-                Fallbacks[(primary, codepoint, weight)] = typeface = Fallback(primary, codepoint, weight);
-            return typeface;
-        }
+        lock (Gate) return Fallback(primary, codepoint, weight);
     }
 
     static SKFontStyle Style(int weight) =>

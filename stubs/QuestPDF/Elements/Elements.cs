@@ -44,13 +44,6 @@ internal abstract class Element
     public abstract void Draw(LayoutContext ctx, float x, float y, float width, float height);
 }
 
-internal sealed class Empty : Element
-{
-    public static readonly Empty Instance = new();
-    public override Size Measure(LayoutContext ctx, float width) => new(0, 0);
-    public override void Draw(LayoutContext ctx, float x, float y, float width, float height) { }
-}
-
 /// <summary>The slot behind IContainer: transparent, it lays out whatever was put in it.</summary>
 internal sealed class Container : Element, IContainer
 {
@@ -199,45 +192,32 @@ internal sealed class ImageElement(SKImage image) : Element
 /// <summary>Widths for constant and relative tracks (row items, table columns).</summary>
 internal readonly record struct Track(bool Constant, float Size)
 {
-    public static float[] Widths(IReadOnlyList<Track> tracks, float width, float spacing = 0)
+    public static float[] Widths(IReadOnlyList<Track> tracks, float width)
     {
-        float fixedTotal = tracks.Where(t => t.Constant).Sum(t => t.Size) + spacing * Math.Max(0, tracks.Count - 1);
+        float fixedTotal = tracks.Where(t => t.Constant).Sum(t => t.Size);
         float relativeTotal = tracks.Where(t => !t.Constant).Sum(t => t.Size);
         float perUnit = relativeTotal > 0 ? Math.Max(0, width - fixedTotal) / relativeTotal : 0;
         return tracks.Select(t => t.Constant ? t.Size : t.Size * perUnit).ToArray();
     }
 }
 
-/// <summary>Items side by side, as tall as the tallest. Kept whole unless it starts a page.</summary>
-internal sealed class Row(IReadOnlyList<Track> tracks, IReadOnlyList<Element> items, float spacing) : Element
+/// <summary>Items side by side, as tall as the tallest. Kept whole.</summary>
+internal sealed class Row(IReadOnlyList<Track> tracks, IReadOnlyList<Element> items) : Element
 {
     public override Size Measure(LayoutContext ctx, float width)
     {
-        var widths = Track.Widths(tracks, width, spacing);
+        var widths = Track.Widths(tracks, width);
         float height = items.Select((item, i) => item.Measure(ctx, widths[i]).Height).DefaultIfEmpty(0).Max();
-        return new(Math.Min(width, widths.Sum() + spacing * Math.Max(0, items.Count - 1)), height);
-    }
-
-    public override Parts Split(LayoutContext ctx, float width, float height, bool pageStart)
-    {
-        if (Measure(ctx, width).Height <= height + Epsilon) return new(this, null);
-        if (!pageStart) return new(null, this);
-
-        // Too tall for a whole page: each item gives what fits here and keeps the rest.
-        var widths = Track.Widths(tracks, width, spacing);
-        var parts = items.Select((item, i) => item.Split(ctx, widths[i], height, true)).ToList();
-        var head = new Row(tracks, parts.Select(p => p.Head ?? Empty.Instance).ToList(), spacing);
-        bool done = parts.All(p => p.Tail is null);
-        return new(head, done ? null : new Row(tracks, parts.Select(p => p.Tail ?? Empty.Instance).ToList(), spacing));
+        return new(Math.Min(width, widths.Sum()), height);
     }
 
     public override void Draw(LayoutContext ctx, float x, float y, float width, float height)
     {
-        var widths = Track.Widths(tracks, width, spacing);
+        var widths = Track.Widths(tracks, width);
         for (int i = 0; i < items.Count; i++)
         {
             items[i].Draw(ctx, x, y, widths[i], height);
-            x += widths[i] + spacing;
+            x += widths[i];
         }
     }
 }
@@ -319,18 +299,9 @@ internal sealed class Table(IReadOnlyList<Track> columns, IReadOnlyList<Element[
         }
 
         if (count == rows.Count) return new(this, null);
-        if (count > 0)
-            return new(new Table(columns, header, rows.Take(count).ToList()),
-                new Table(columns, header, rows.Skip(count).ToList()));
-        if (!pageStart) return new(null, this);
-
-        // The first row is taller than a whole page: split its cells.
-        var parts = rows[0].Select((cell, i) => cell.Split(ctx, widths[i], Math.Max(0, left), true)).ToList();
-        var rest = rows.Skip(1).ToList();
-        if (parts.Any(p => p.Tail is not null))
-            rest.Insert(0, parts.Select(p => p.Tail ?? Empty.Instance).ToArray());
-        var head = new Table(columns, header, [parts.Select(p => p.Head ?? Empty.Instance).ToArray()]);
-        return new(head, rest.Count > 0 ? new Table(columns, header, rest) : null);
+        if (count == 0) return new(null, this);
+        return new(new Table(columns, header, rows.Take(count).ToList()),
+            new Table(columns, header, rows.Skip(count).ToList()));
     }
 
     public override void Draw(LayoutContext ctx, float x, float y, float width, float height)

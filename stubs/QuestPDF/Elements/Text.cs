@@ -21,8 +21,6 @@ internal sealed class Span(SpanKind kind, string text)
 /// <summary>A style turned into what Skia draws with. Spacing is in points.</summary>
 internal sealed record Resolved(SKFont Font, SKColor Color, float Spacing, int Weight)
 {
-    static readonly Dictionary<(SKTypeface, float, bool), SKFont> Fonts = [];
-
     public static Resolved From(TextStyle style)
     {
         int weight = style.Weight ?? 400;
@@ -35,24 +33,12 @@ internal sealed record Resolved(SKFont Font, SKColor Color, float Spacing, int W
     public Resolved WithTypeface(SKTypeface typeface) =>
         typeface == Font.Typeface ? this : this with { Font = FontFor(typeface, Font.Size, Weight) };
 
-    static SKFont FontFor(SKTypeface typeface, float size, int weight)
+    // Fake bold when the closest face available is two weight classes too light.
+    static SKFont FontFor(SKTypeface typeface, float size, int weight) => new(typeface, size)
     {
-        // Fake bold when the closest face available is two weight classes too light.
-        bool embolden = weight - typeface.FontWeight >= 200;
-        lock (Fonts)
-        {
-            if (!Fonts.TryGetValue((typeface, size, embolden), out var font))
-            {
-                font = new SKFont(typeface, size)
-                {
-                    Embolden = embolden, Subpixel = true, Edging = SKFontEdging.Antialias,
-                    Hinting = SKFontHinting.None
-                };
-                Fonts[(typeface, size, embolden)] = font;
-            }
-            return font;
-        }
-    }
+        Embolden = weight - typeface.FontWeight >= 200, Subpixel = true, Edging = SKFontEdging.Antialias,
+        Hinting = SKFontHinting.None
+    };
 }
 
 /// <summary>A piece of one line: text in one font, at an offset from the line start.</summary>
@@ -126,8 +112,6 @@ internal sealed partial class TextBlock : Element
     public List<Span> Spans { get; } = [];
     public TextStyle Style { get; set; } = TextStyle.Default;
 
-    (float Width, int Page, int Total, TextStyle PageStyle, TextLines Lines)? _cache;
-
     public override Size Measure(LayoutContext ctx, float width) => Layout(ctx, width).Measure(ctx, width);
 
     public override Parts Split(LayoutContext ctx, float width, float height, bool pageStart)
@@ -141,15 +125,7 @@ internal sealed partial class TextBlock : Element
     public override void Draw(LayoutContext ctx, float x, float y, float width, float height) =>
         Layout(ctx, width).Draw(ctx, x, y, width, height);
 
-    TextLines Layout(LayoutContext ctx, float width)
-    {
-        if (_cache is { } c && c.Width == width && c.Page == ctx.PageNumber && c.Total == ctx.TotalPages &&
-            c.PageStyle == ctx.PageStyle)
-            return c.Lines;
-        var lines = new TextLines(Break(Tokens(ctx), width));
-        _cache = (width, ctx.PageNumber, ctx.TotalPages, ctx.PageStyle, lines);
-        return lines;
-    }
+    TextLines Layout(LayoutContext ctx, float width) => new(Break(Tokens(ctx), width));
 
     [GeneratedRegex(@"\r?\n|[ \t]+|[^ \t\r\n]+")]
     private static partial Regex TokenRegex();

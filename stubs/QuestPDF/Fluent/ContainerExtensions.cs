@@ -52,13 +52,10 @@ public static class ContainerExtensions
     /// <summary>Colours the border this slot sits directly inside.</summary>
     public static IContainer BorderColor(this IContainer container, string color)
     {
-        if (Slot(container).Owner is Border border)
-        {
-            border.Color = color;
-            return container;
-        }
-        // No border right above: an invisible one that a later Border… call would not see anyway.
-        return Wrap(container, inner => new Border(inner, 0, 0, 0, 0) { Color = color });
+        if (Slot(container).Owner is not Border border)
+            throw new InvalidOperationException("BorderColor must follow a Border call.");
+        border.Color = color;
+        return container;
     }
 
     // Alignment: 0 start, 0.5 centre, 1 end.

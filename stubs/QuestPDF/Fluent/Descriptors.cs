@@ -14,8 +14,8 @@ public sealed class RowDescriptor
     /// <summary>An item of a fixed width, in points.</summary>
     public IContainer ConstantItem(float width) => Add(new Track(true, width));
 
-    /// <summary>An item sharing what the constant items leave, in proportion to <paramref name="size"/>.</summary>
-    public IContainer RelativeItem(float size = 1) => Add(new Track(false, size));
+    /// <summary>An item sharing what the constant items leave equally with the other relative items.</summary>
+    public IContainer RelativeItem() => Add(new Track(false, 1));
 
     IContainer Add(Track track)
     {
@@ -25,7 +25,7 @@ public sealed class RowDescriptor
         return slot;
     }
 
-    internal Element Build() => new Row(_tracks, _items, 0);
+    internal Element Build() => new Row(_tracks, _items);
 }
 
 public sealed class ColumnDescriptor
