@@ -52,9 +52,7 @@ public static class ContainerExtensions
     /// <summary>Colours the border this slot sits directly inside.</summary>
     public static IContainer BorderColor(this IContainer container, string color)
     {
-        if (Slot(container).Owner is not Border border)
-            throw new InvalidOperationException("BorderColor must follow a Border call.");
-        border.Color = color;
+        ((Border)Slot(container).Owner!).Color = color;
         return container;
     }
 
