@@ -1,4 +1,3 @@
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelriNex.Core.Grading;
@@ -16,15 +15,18 @@ public partial class ComponentDetailViewModel : ViewModelBase, IActivatablePage
 {
     private readonly AppState _state;
     private readonly ComponentKind _kind;
-    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
-    private bool _reading;
+    private readonly SensorsViewModel _live;
 
     public ComponentDetailViewModel(AppState state, ComponentKind kind)
     {
         _state = state;
         _kind = kind;
         Title = kind.DisplayName().ToUpperInvariant();
-        _timer.Tick += async (_, _) => await ReadSensorsAsync();
+        _live = new SensorsViewModel(state.Provider);
+        _live.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(SensorsViewModel.Readings)) ShowSensors();
+        };
         // Only a new Scan rebuilds the page; the live sensors have their own timer.
         state.PropertyChanged += (_, e) =>
         {
@@ -59,34 +61,17 @@ public partial class ComponentDetailViewModel : ViewModelBase, IActivatablePage
     [RelayCommand]
     private void Retest() => _state.Navigate?.Invoke("test");
 
-    public void Activate()
-    {
-        _timer.Start();
-        _ = ReadSensorsAsync();
-    }
+    public void Activate() => _live.Activate();
 
-    public void Deactivate() => _timer.Stop();
+    public void Deactivate() => _live.Deactivate();
 
-    private async Task ReadSensorsAsync()
+    private void ShowSensors()
     {
-        // A read slower than the interval makes the next tick skip instead of piling up.
-        if (_reading) return;
-        _reading = true;
-        try
-        {
-            var readings = (await _state.Provider.ReadSensorsAsync()).Readings
-                .Where(r => r.Kind == _kind)
-                .ToList();
-            // The part name is only shown when several parts of this kind report sensors (two disks).
-            var several = readings.Select(r => r.Component).Distinct().Count() > 1;
-            Sensors = readings.Select(r => new SensorRowViewModel(r, several)).ToList();
-            HasSensors = Sensors.Count > 0;
-        }
-        catch (Exception)
-        {
-            // Um sensor que falha não derruba a tela; a próxima leitura tenta de novo.
-        }
-        finally { _reading = false; }
+        var readings = _live.Readings.Where(r => r.Kind == _kind).ToList();
+        // The part name is only shown when several parts of this kind report sensors (two disks).
+        var several = readings.Select(r => r.Component).Distinct().Count() > 1;
+        Sensors = readings.Select(r => new SensorRowViewModel(r, several)).ToList();
+        HasSensors = Sensors.Count > 0;
     }
 
     private void Rebuild()
