@@ -267,8 +267,9 @@ public sealed class MacHardwareProvider : IHardwareProvider
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         };
         using var p = System.Diagnostics.Process.Start(psi)!;
-        // Standard output is read to the end before WaitForExit so a full pipe cannot block the
-        // child.
+        // Standard error is drained in the background and standard output is read to the end
+        // before WaitForExit, so neither full pipe can block the child.
+        p.BeginErrorReadLine();
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return output;

@@ -137,7 +137,7 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
     /// </summary>
     private static string DetailOf(IHardware hw) => hw.HardwareType switch
     {
-        HardwareType.Cpu => $"{hw.Sensors.Count(s => s.SensorType == SensorType.Load && s.Name.StartsWith("CPU Core", StringComparison.Ordinal))} threads",
+        HardwareType.Cpu => $"{hw.Sensors.Count(s => s.SensorType == SensorType.Load && s.Name.StartsWith("CPU Core #", StringComparison.Ordinal))} threads",
         HardwareType.Memory => hw.Sensors.Where(s => s.SensorType == SensorType.Data && s.Name.StartsWith("Memory ", StringComparison.Ordinal))
             .Sum(s => s.Value ?? 0f) is > 0 and var gb ? $"{gb:0} GB" : "",
         _ => "",

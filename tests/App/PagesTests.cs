@@ -98,6 +98,66 @@ public sealed class PagesTests : IDisposable
         }
     }
 
+    [AvaloniaFact]
+    public async Task AnEvaluationThatArrivesLateNeverReplacesTheLaterChoice()
+    {
+        var steamapps = Path.Combine(_home, ".steam", "steam", "steamapps");
+        Directory.CreateDirectory(steamapps);
+        File.WriteAllText(Path.Combine(steamapps, "libraryfolders.vdf"),
+            $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{Path.GetDirectoryName(steamapps)}\"\n\t}}\n}}\n");
+        foreach (var (id, updated) in new[] { (4000003, 1700000000), (4000004, 1600000000) })
+            File.WriteAllText(Path.Combine(steamapps, $"appmanifest_{id}.acf"),
+                $"\"AppState\"\n{{\n\t\"appid\"\t\t\"{id}\"\n\t\"name\"\t\t\"Jogo {id}\"\n\t\"LastUpdated\"\t\t\"{updated}\"\n}}\n");
+        // A store on this machine that holds the details of 4000001 and 4000003 until released.
+        var release = new TaskCompletionSource();
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var store = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        store.Start();
+        _ = Task.Run(async () =>
+        {
+            while (store.IsListening)
+            {
+                var context = await store.GetContextAsync();
+                _ = Task.Run(async () =>
+                {
+                    var id = context.Request.QueryString["appids"];
+                    string? body = context.Request.Url!.AbsolutePath == "/api/storesearch/"
+                        ? "{\"items\":[{\"type\":\"app\",\"id\":4000001,\"name\":\"Jogo 4000001\"},{\"type\":\"app\",\"id\":4000002,\"name\":\"Jogo 4000002\"}]}"
+                        : id is null ? null : $"{{\"{id}\":{{\"success\":true,\"data\":{{\"name\":\"Jogo {id}\"}}}}}}";
+                    if (id is "4000001" or "4000003") await release.Task;
+                    context.Response.StatusCode = body is null ? 404 : 200;
+                    if (body is not null) await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
+                    context.Response.Close();
+                });
+            }
+        });
+        Set("WELRINEX_STEAM_STORE", $"http://127.0.0.1:{port}");
+        var (main, _) = await StartAsync();
+
+        Go(main, "games");
+        var games = Assert.IsType<CompatibilityViewModel>(main.CurrentPage);
+        Assert.True(await WaitAsync(() => games.Evaluation is not null));
+        games.Query = "jogo";
+        await games.SearchCommand.ExecuteAsync(null);
+        games.Results[1].ChooseCommand.Execute(null);
+        Assert.True(await WaitAsync(() => games.Evaluation?.Name == "Jogo 4000002"));
+
+        Go(main, "lib");
+        var library = Assert.IsType<LibraryViewModel>(main.CurrentPage);
+        Assert.True(await WaitAsync(() => library.Games.Count == 2 && library.Selected == library.Games[0]));
+        library.Games[1].SelectCommand.Execute(null);
+        Assert.True(await WaitAsync(() => library.Evaluation?.Name == "Jogo 4000004"));
+
+        release.SetResult();
+        // The first library game gets its own grade once its evaluation is in; the shown one stays.
+        Assert.True(await WaitAsync(() => library.Games[0].Grade is not null));
+        Assert.Equal("Jogo 4000004", library.Evaluation?.Name);
+        Assert.False(await WaitAsync(() => games.Evaluation?.Name != "Jogo 4000002", 2));
+    }
+
     private void Set(string name, string? value)
     {
         _saved.TryAdd(name, Environment.GetEnvironmentVariable(name));

@@ -103,7 +103,13 @@ public partial class CompatibilityViewModel(AppState state) : ViewModelBase, IAc
             result.IsSelected = ReferenceEquals(result, game);
         }
         Status = "Avaliando…";
-        Evaluation = await GameEvaluationViewModel.LoadAsync(game.AppId, _state);
+        var evaluation = await GameEvaluationViewModel.LoadAsync(game.AppId, _state);
+        // An evaluation that arrives after another row was chosen is dropped: the later choice wins.
+        if (!game.IsSelected || !Results.Contains(game))
+        {
+            return;
+        }
+        Evaluation = evaluation;
         Status = Evaluation is null ? "Não foi possível consultar a Steam agora." : null;
     }
 }

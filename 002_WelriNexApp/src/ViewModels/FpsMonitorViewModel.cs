@@ -141,7 +141,9 @@ public partial class FpsMonitorViewModel : ViewModelBase
 
     private async void Tick()
     {
-        SessionDuration = $"{_clock.Elapsed:m\\:ss}";
+        // Minutes keep counting past the hour, so 1 h 2 min 5 s shows 62:05.
+        var elapsed = _clock.Elapsed;
+        SessionDuration = $"{(int)elapsed.TotalMinutes}:{elapsed:ss}";
 
         lock (_lock)
         {

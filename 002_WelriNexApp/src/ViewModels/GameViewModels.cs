@@ -202,10 +202,11 @@ public partial class LibraryViewModel : ViewModelBase, IActivatablePage
         // Only games with a Steam app id can be evaluated.
         if (game.Game.SteamAppId is not { } appId) { Status = "Avaliação disponível para jogos da Steam."; return; }
         Status = "Avaliando o jogo…";
-        Evaluation = await GameEvaluationViewModel.LoadAsync(appId, _state, () => Launch(game));
-        Status = Evaluation is null ? "Não foi possível consultar a Steam agora." : null;
+        var evaluation = await GameEvaluationViewModel.LoadAsync(appId, _state, () => Launch(game));
+        // An evaluation that arrives after another game was selected only grades its own item.
+        if (Selected == game) { Evaluation = evaluation; Status = evaluation is null ? "Não foi possível consultar a Steam agora." : null; }
         // The grade is copied onto the list item so it stays visible after the selection moves.
-        if (Evaluation is not null) game.Grade = Evaluation.Grade;
+        if (evaluation is not null) game.Grade = evaluation.Grade;
     }
 
     private void Launch(InstalledGameViewModel game)

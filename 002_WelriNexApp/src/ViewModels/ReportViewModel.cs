@@ -94,10 +94,14 @@ public partial class ReportViewModel : ViewModelBase, IActivatablePage
 
     ReportInfo Info() => new(Client.Trim(), Order.Trim(), Technician.Trim(), IncludeMetrics, IncludeCauses);
 
+    int _render;
+
     async Task RenderPreviewAsync()
     {
         // CanExport is computed, so it is announced here whenever the scan may have changed.
         OnPropertyChanged(nameof(CanExport));
+        // Only the newest render may set the preview; an older one that finishes later is dropped.
+        int render = ++_render;
         ScanResult? scan = _state.Scan;
         if (scan is null || !scan.IsTested) { Preview = null; return; }
         try
@@ -107,8 +111,12 @@ public partial class ReportViewModel : ViewModelBase, IActivatablePage
             byte[] png = await Task.Run(() => ReportPdf.Create(scan, info)
                 .GenerateImages(new ImageGenerationSettings { RasterDpi = 110, ImageFormat = ImageFormat.Png })
                 .First());
+            if (render != _render) return;
             using var stream = new MemoryStream(png);
+            // The replaced preview is released once the view has the new one.
+            Bitmap? old = Preview;
             Preview = new Bitmap(stream);
+            old?.Dispose();
         }
         catch (Exception ex)
         {

@@ -58,7 +58,7 @@ public partial class ResultViewModel : ViewModelBase
             : new SolidColorBrush(GradeBadge.ColorOf(overall.Grade));
 
         Headline = overall is null ? "Sem scan" : GradeScale.Label(overall.Grade);
-        // Any mode other than Advanced is labelled as a quick scan.
+        // Any mode other than Full is labelled as a quick scan.
         Subtitle = result is { IsTested: true } r
             ? $"> {r.StartedAt:dd/MM/yyyy · HH:mm} · {(r.Mode == ScanMode.Full ? "SCAN COMPLETO" : "SCAN RÁPIDO")} · {r.Duration.TotalMinutes:0.#} MIN"
             : "> NENHUM SCAN AINDA";

@@ -34,8 +34,8 @@ public sealed record ScanResult
         StartedAt = inventory.DetectedAt,
         Components = inventory.Components.Select(c =>
         {
-            // Power without a headline reading starts as Unknown, and every other component starts
-            // as Ok.
+            // Power without a headline reading starts as NotTested, and every other component
+            // starts as Ok.
             var result = new ComponentResult
             {
                 Kind = c.Kind,
