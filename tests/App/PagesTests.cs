@@ -49,10 +49,7 @@ public sealed class PagesTests : IDisposable
     [AvaloniaFact]
     public async Task LibraryListsTheSteamGameAndLaunchesIt()
     {
-        var steamapps = Path.Combine(_home, ".steam", "steam", "steamapps");
-        Directory.CreateDirectory(steamapps);
-        File.WriteAllText(Path.Combine(steamapps, "libraryfolders.vdf"),
-            $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{Path.GetDirectoryName(steamapps)}\"\n\t}}\n}}\n");
+        var steamapps = SteamApps();
         File.WriteAllText(Path.Combine(steamapps, "appmanifest_1091500.acf"),
             "\"AppState\"\n{\n\t\"appid\"\t\t\"1091500\"\n\t\"name\"\t\t\"Cyberpunk 2077\"\n\t\"installdir\"\t\t\"Cyberpunk 2077\"\n}\n");
         var (main, window) = await StartAsync();
@@ -71,10 +68,7 @@ public sealed class PagesTests : IDisposable
     [AvaloniaFact]
     public async Task CompatibilitySearchFindsTheTitleAndShowsItsEvaluation()
     {
-        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = FreePort();
         using var store = Process.Start(new ProcessStartInfo("python3", [Path.Combine(RepoRoot, "stubs", "steam-store", "server.py"), $"{port}"])
             { RedirectStandardOutput = true })!;
         try
@@ -101,19 +95,13 @@ public sealed class PagesTests : IDisposable
     [AvaloniaFact]
     public async Task AnEvaluationThatArrivesLateNeverReplacesTheLaterChoice()
     {
-        var steamapps = Path.Combine(_home, ".steam", "steam", "steamapps");
-        Directory.CreateDirectory(steamapps);
-        File.WriteAllText(Path.Combine(steamapps, "libraryfolders.vdf"),
-            $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{Path.GetDirectoryName(steamapps)}\"\n\t}}\n}}\n");
+        var steamapps = SteamApps();
         foreach (var (id, updated) in new[] { (4000003, 1700000000), (4000004, 1600000000) })
             File.WriteAllText(Path.Combine(steamapps, $"appmanifest_{id}.acf"),
                 $"\"AppState\"\n{{\n\t\"appid\"\t\t\"{id}\"\n\t\"name\"\t\t\"Jogo {id}\"\n\t\"LastUpdated\"\t\t\"{updated}\"\n}}\n");
         // A store on this machine that holds the details of 4000001 and 4000003 until released.
         var release = new TaskCompletionSource();
-        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = FreePort();
         using var store = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
         store.Start();
         _ = Task.Run(async () =>
@@ -156,6 +144,25 @@ public sealed class PagesTests : IDisposable
         Assert.True(await WaitAsync(() => library.Games[0].Grade is not null));
         Assert.Equal("Jogo 4000004", library.Evaluation?.Name);
         Assert.False(await WaitAsync(() => games.Evaluation?.Name != "Jogo 4000002", 2));
+    }
+
+    /// <summary>A Steam library in the temporary home, its manifests left to the test.</summary>
+    private string SteamApps()
+    {
+        var steamapps = Path.Combine(_home, ".steam", "steam", "steamapps");
+        Directory.CreateDirectory(steamapps);
+        File.WriteAllText(Path.Combine(steamapps, "libraryfolders.vdf"),
+            $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{Path.GetDirectoryName(steamapps)}\"\n\t}}\n}}\n");
+        return steamapps;
+    }
+
+    private static int FreePort()
+    {
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        return port;
     }
 
     private void Set(string name, string? value)
