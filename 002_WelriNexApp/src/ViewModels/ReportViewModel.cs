@@ -17,6 +17,7 @@ namespace WelriNex.App.ViewModels;
 public partial class ReportViewModel : ViewModelBase, IActivatablePage
 {
     readonly AppState _state;
+    int _render;
 
     public ReportViewModel(AppState state)
     {
@@ -93,8 +94,6 @@ public partial class ReportViewModel : ViewModelBase, IActivatablePage
     void GoToTests() => _state.Navigate?.Invoke("test");
 
     ReportInfo Info() => new(Client.Trim(), Order.Trim(), Technician.Trim(), IncludeMetrics, IncludeCauses);
-
-    int _render;
 
     async Task RenderPreviewAsync()
     {
