@@ -36,20 +36,16 @@ public sealed record ScanResult
         {
             // Power without a headline reading starts as NotTested, and every other component
             // starts as Ok.
-            var result = new ComponentResult
+            return new ComponentResult
             {
                 Kind = c.Kind,
                 Model = c.Name,
                 Detail = c.Detail,
                 Status = c.Kind == ComponentKind.Power && c.Headline is null
                     ? HealthStatus.NotTested
-                    : HealthStatus.Ok
-            };
-
-            // StatusLabel is Leitura when a headline was read, Indireto for power without one, and
-            // null otherwise.
-            return result with
-            {
+                    : HealthStatus.Ok,
+                // StatusLabel is Leitura when a headline was read, Indireto for power without one,
+                // and null otherwise.
                 StatusLabel = (c.Headline, c.Kind) switch
                 {
                     (not null, _) => "Leitura",

@@ -112,7 +112,7 @@ public sealed class ScanEngine(IHardwareProvider provider) {
             facts.SmartFailing ? "SMART: FALHA em um disco" : "SMART sem falhas"));
 
         // ── 6. Nota ───────────────────────────────────────────────────────
-        var metrics = new ScanMeasurements {
+        var measurements = new ScanMeasurements {
             CpuSingleScore = cpuSingle,
             CpuMultiScore = cpuMulti,
             SustainedRatio = sustained,
@@ -132,7 +132,7 @@ public sealed class ScanEngine(IHardwareProvider provider) {
             MaxGpuTemp = Max([Sensors.GpuTemp(after), Sensors.GpuTemp(final)]),
             MaxDiskTemp = Max([Sensors.DiskTemp(final)])
         };
-        var (components, causes) = Scoring.Build(inventory, metrics);
+        var (components, causes) = Scoring.Build(inventory, measurements);
 
         var result = new ScanResult {
             StartedAt = started,
@@ -141,7 +141,7 @@ public sealed class ScanEngine(IHardwareProvider provider) {
             Causes = causes,
             Mode = options.Mode,
             MachineName = provider.Name,
-            Measurements = metrics,
+            Measurements = measurements,
             Stress = samples
         };
         progress?.Report(new ScanProgress(ScanStep.Result, 1, result.Overall is { } o ? $"Nota {o.Score:0} · classe {o.Grade}" : null));

@@ -47,14 +47,14 @@ public static class Scoring
             // When no scored component shares the cause's kind, the default of 100 yields zero
             // lost points, so the impact is 0.
             var worst = components.Where(c => c.Kind == cause.Kind && c.Score is not null)
-                                  .Select(c => c.Score!.Value).DefaultIfEmpty(DefaultTjMax).Min();
+                                  .Select(c => c.Score!.Value).DefaultIfEmpty(100.0).Min();
             // A cause without a Kind gets weight 0 and so impact 0. A kind missing from the weight
             // table falls back to 0.05.
             var weight = cause.Kind is { } kind ? OverallScorer.Weights.GetValueOrDefault(kind, 0.05) : 0;
             // Points lost by the worst component of that kind, scaled by weight and confidence.
             // Worst 62, weight 0.2, confidence 0.8 gives (100 − 62) × 0.2 × 0.8 = 6.08, rounded to
             // 6.1.
-            return cause with { Impact = Math.Round((DefaultTjMax - worst) * weight * cause.Confidence, 1) };
+            return cause with { Impact = Math.Round((100.0 - worst) * weight * cause.Confidence, 1) };
         });
 
         // Causes are ranked by confidence, not by impact. OrderByDescending is stable, so ties
@@ -174,7 +174,7 @@ public static class Scoring
         return Tested(c, score, metrics,
             headline: m.SustainedRatio is { } sr ? $"{sr:P0}" : "—", caption: "sustentado sob carga",
             label: throttling ? "Throttling" : null,
-            note: m.SustainedRatio is { } r ? $"{(r >= 0.95 ? "Mantém o desempenho sob carga" : $"Perde {1 - r:P0} sob carga")}" : "");
+            note: m.SustainedRatio is { } r ? r >= 0.95 ? "Mantém o desempenho sob carga" : $"Perde {1 - r:P0} sob carga" : "");
     }
 
     // ─────────────────────────────────────────────────────────────────────────
@@ -387,7 +387,7 @@ public static class Scoring
             if (drop > 4 || loaded < 11.4)
                 causes.Add(new ProbableCause("Fonte com queda de tensão sob carga", $"O 12 V caiu {drop:0.0}% (até {loaded:0.00} V).", 0.65, loaded < 11.4 ? HealthStatus.Critical : HealthStatus.Warning) { Kind = ComponentKind.Power, Fix = "Testar com outra fonte ou medir com multímetro." });
 
-            // The Indirect kind replaces only the Ok band. Scores under 85 still show Warning or
+            // The Indirect status replaces only the Ok band. Scores under 85 still show Warning or
             // Critical. The idle metric is never Critical, because its acceptable flag is always
             // true.
             return Tested(c, score,
@@ -399,7 +399,7 @@ public static class Scoring
                 ],
                 headline: $"{loaded:0.00} V", caption: "12 V sob carga", label: "Indireto",
                 note: "Leitura pelos sensores da placa",
-                kind: HealthStatus.Indirect);
+                okStatus: HealthStatus.Indirect);
         }
 
         return Untested(c, "Sem sensor de tensão ou bateria", metrics: [new Metric("Medição", "—", "não disponível", HealthStatus.Indirect)]);
@@ -437,11 +437,11 @@ public static class Scoring
     private static ComponentResult Tested(
         DetectedComponent c, double? score, IReadOnlyList<Metric> metrics,
         string? headline, string? caption, string? label, string? note,
-        ComponentCondition condition = ComponentCondition.Normal, HealthStatus? kind = null)
+        ComponentCondition condition = ComponentCondition.Normal, HealthStatus? okStatus = null)
     {
-        // Bands: at least 85 is Ok, or the supplied kind; at least 60 is Warning; anything lower
+        // Bands: at least 85 is Ok, or the supplied okStatus; at least 60 is Warning; anything lower
         // is Critical. A null score is NotTested.
-        var band = score is { } v ? v >= 85 ? kind ?? HealthStatus.Ok : v >= 60 ? HealthStatus.Warning : HealthStatus.Critical : HealthStatus.NotTested;
+        var band = score is { } v ? v >= 85 ? okStatus ?? HealthStatus.Ok : v >= 60 ? HealthStatus.Warning : HealthStatus.Critical : HealthStatus.NotTested;
         // Any non-Normal condition forces Critical whatever the score. Memory errors or a SMART
         // failure therefore outrank a good measurement.
         if (condition != ComponentCondition.Normal)
