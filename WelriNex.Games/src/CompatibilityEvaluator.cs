@@ -11,7 +11,7 @@ namespace WelriNex.Games;
 /// - FPS é estimativa com faixa, por preset.
 /// - No máximo 4 presets (Baixo/Médio/Alto/Ultra).
 /// </summary>
-public static partial class CompatibilityEvaluator
+public static class CompatibilityEvaluator
 {
     private const double Tolerance = 0.97;
 
@@ -89,12 +89,11 @@ public static partial class CompatibilityEvaluator
         // - CPU e GPU comparáveis: 70% do pior + 30% da média.
         // - Só um comparável: vale a nota dele.
         // - Nenhum comparável: 70 com requisitos, 50 sem.
-        double gpuRawScore = gpuComp.Score(gate: false) is { } g && cpuComp.Score(gate: false) is { } c
+        double score = gpuComp.Score(gate: false) is { } g && cpuComp.Score(gate: false) is { } c
             ? 0.7 * Math.Min(g, c) + 0.3 * (g + c) / 2
             : gpuComp.Score(gate: false) ?? cpuComp.Score(gate: false) ?? (hasRequirements ? 70 : 50);
 
         // For example, GPU 60 and CPU 90 blend to 0.7 × 60 + 0.3 × 75 = 64.5.
-        double score = gpuRawScore;
         if (cpuComp.Score(gate: false) is null && gpuComp.Score(gate: false) is null)
             score = Math.Min(score, 70); // incerteza: não atrapalha
 
@@ -212,30 +211,29 @@ public static partial class CompatibilityEvaluator
         var estimates = new List<FpsEstimate>(Presets.Length);
         foreach (var (name, fpsMult, cpuMult) in Presets)
         {
-            double? gpuX = Interpolate(gpu, 30, 60);
+            double? gpuFps = Interpolate(gpu, 30, 60);
             // MaxValue keeps an unknown side from limiting the minimum. If both are unknown, the
             // clamp below caps the rate at 999.
-            double perf = gpuX is { } g ? g * fpsMult : double.MaxValue;
-            double? cpuX = Interpolate(cpu, 55, 90);
-            double cpuPerf = cpuX is { } c ? c * cpuMult : double.MaxValue;
-            double baseFps = Math.Min(perf, cpuPerf) * memory;
+            double gpuPerf = gpuFps is { } g ? g * fpsMult : double.MaxValue;
+            double? cpuFps = Interpolate(cpu, 55, 90);
+            double cpuPerf = cpuFps is { } c ? c * cpuMult : double.MaxValue;
+            double baseFps = Math.Min(gpuPerf, cpuPerf) * memory;
 
             // VRAM only scales the heavier presets. Below the minimum it costs 25%.
             if (name is "Alto" or "Ultra")
             {
-                perf = baseFps;
                 double vramFactor = vram.Status switch { CheckStatus.Below => 0.75, CheckStatus.BetweenMinimumAndRecommended => 0.9, _ => 1.0 };
-                baseFps = perf * vramFactor;
+                baseFps *= vramFactor;
             }
-            double frameBudget = memory < 1 ? 0.05 : 0;
+            double ramPenalty = memory < 1 ? 0.05 : 0;
             // The second figure is the lower end of the range: 72% of the base rate, or 62% of the
             // CPU-bound rate, each 5 points lower when RAM is short. At Alto with GPU and CPU both
             // at recommended and enough RAM, the base is 60 and the second figure is min(43.2,
             // 55.8). The range is 60/43.
-            double frameTime = Math.Min(baseFps * (0.72 - frameBudget), cpuPerf * memory * (0.62 - frameBudget));
-            int low = (int)Math.Round(Math.Clamp(baseFps, 1, 999));
-            // Clamping to [1, low] keeps the second figure from ever exceeding the first.
-            estimates.Add(new FpsEstimate(name, low, (int)Math.Round(Math.Clamp(frameTime, 1, low))));
+            double onePercentLow = Math.Min(baseFps * (0.72 - ramPenalty), cpuPerf * memory * (0.62 - ramPenalty));
+            int average = (int)Math.Round(Math.Clamp(baseFps, 1, 999));
+            // Clamping to [1, average] keeps the second figure from ever exceeding the first.
+            estimates.Add(new FpsEstimate(name, average, (int)Math.Round(Math.Clamp(onePercentLow, 1, average))));
         }
         return estimates;
     }
@@ -293,7 +291,7 @@ public static partial class CompatibilityEvaluator
     /// Um componente (meu valor, mínimo, recomendado): a linha da tabela, o gargalo
     /// e a nota usam os mesmos números.
     /// </summary>
-    private readonly partial record struct Component(double? Mine, double? Min, double? Rec)
+    private readonly record struct Component(double? Mine, double? Min, double? Rec)
     {
         public static Component Create(double? mine, double? min, double? rec) => new(mine, min, rec);
 

@@ -84,7 +84,7 @@ public static class GraphicsAdvisor
                 "São os ajustes que mais pesam no processador, o seu gargalo."));
         }
 
-        // Cortina: sempre uma meta de FPS estável, que é o que deixa o jogo confortável.
+        // Limite de FPS: sempre uma meta de FPS estável, que é o que deixa o jogo confortável.
         var target = result.Fps.FirstOrDefault(f => f.Preset == preset)?.AverageFps;
         // The last branch runs only when target is null, meaning no FPS estimate has the chosen
         // preset's name. A null target fails all three numeric patterns, which is why the third

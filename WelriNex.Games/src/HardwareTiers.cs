@@ -255,9 +255,9 @@ public static partial class HardwareTiers
     private static double? CoreUltraRule(Match m)
     {
         int tier = m.Groups[1].Value[0] - '0';
-        int digits = m.Groups[2].Value[0] - '0';
+        int series = m.Groups[2].Value[0] - '0';
         string suffix = m.Groups[4].Value;
-        double value = digits switch
+        double value = series switch
         {
             1 => 150,
             2 => suffix is "k" or "f" or "" ? 200 : 175,
@@ -278,9 +278,9 @@ public static partial class HardwareTiers
     private static double? RyzenRule(Match m)
     {
         int tier = m.Groups[1].Value[0] - '0';
-        int digits = m.Groups[2].Value[0] - '0';
+        int series = m.Groups[2].Value[0] - '0';
         string suffix = m.Groups[4].Value;
-        double value = digits switch
+        double value = series switch
         {
             1 => 98,
             2 => 106,
@@ -300,7 +300,7 @@ public static partial class HardwareTiers
         {
             "x3d" => 1.20,
             "xt" or "x" => 1.03,
-            "ge" or "g" => digits == 3 ? 1.00 : 0.95,
+            "ge" or "g" => series == 3 ? 1.00 : 0.95,
             "hx" => 0.95,
             "hs" or "h" => 0.88,
             "u" => 0.78,
@@ -314,8 +314,8 @@ public static partial class HardwareTiers
         char series = m.Groups[1].Value[0];
         // No version suffix counts as v1. Example: "e5 2690 v3" gives 82, and "e5 1650 v3" gives
         // 92 because series 1 adds 10.
-        int digits = m.Groups[3].Success ? m.Groups[3].Value[0] - '0' : 1;
-        double value = digits switch
+        int version = m.Groups[3].Success ? m.Groups[3].Value[0] - '0' : 1;
+        double value = version switch
         {
             1 => 66,
             2 => 72,
@@ -328,8 +328,8 @@ public static partial class HardwareTiers
     private static double? XeonE3Rule(Match m)
     {
         // Without a version the first-generation score of 90 applies.
-        int digits = m.Groups[2].Success ? m.Groups[2].Value[0] - '0' : 1;
-        return digits switch
+        int version = m.Groups[2].Success ? m.Groups[2].Value[0] - '0' : 1;
+        return version switch
         {
             1 => 90,
             2 => 97,

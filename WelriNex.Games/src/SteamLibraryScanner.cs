@@ -37,10 +37,10 @@ internal static class SteamLibraryScanner
     public static IReadOnlyList<InstalledGame> ScanRoot(string steamRoot)
     {
         // The root counts as a library even when no vdf lists it. When a vdf also lists it, the
-        // libs set below drops the repeat.
+        // seenLibraries set below drops the repeat.
         List<string> libraries = new() { steamRoot };
         // Both locations are read because the file may sit in either. Paths that appear in both
-        // are dropped later by the libs set.
+        // are dropped later by the seenLibraries set.
         foreach (string vdfPath in new[]
         {
             Path.Combine(steamRoot, "steamapps", "libraryfolders.vdf"),
@@ -58,11 +58,11 @@ internal static class SteamLibraryScanner
         // Within one root, an appid is taken from the first library holding it, and later copies
         // are skipped.
         HashSet<string> seenApps = new();
-        HashSet<string> libs = new(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> seenLibraries = new(StringComparer.OrdinalIgnoreCase);
         foreach (string library in libraries)
         {
             string appsDir = Path.Combine(library, "steamapps");
-            if (!libs.Add(Normalize(library)) || !Directory.Exists(appsDir))
+            if (!seenLibraries.Add(Normalize(library)) || !Directory.Exists(appsDir))
             {
                 continue;
             }
@@ -102,9 +102,9 @@ internal static class SteamLibraryScanner
         VdfNode root = VdfParser.Parse(vdfText);
         // Falls back to the document root when there is no such section. The indexer ignores case,
         // so a "LibraryFolders" key matches too.
-        VdfNode? lf = root["libraryfolders"] ?? root;
+        VdfNode section = root["libraryfolders"] ?? root;
         List<string> folders = new();
-        foreach ((string key, VdfNode value) in lf.Children)
+        foreach ((string key, VdfNode value) in section.Children)
         {
             // Only numeric keys such as "0" and "1" name libraries.
             if (!int.TryParse(key, out _))
@@ -148,7 +148,7 @@ internal static class SteamLibraryScanner
             return null;
         }
 
-        if (IsTool(appId!, name!))
+        if (IsTool(appId, name))
         {
             return null;
         }
@@ -163,8 +163,8 @@ internal static class SteamLibraryScanner
 
         // Falls back to the display name when installdir is missing. The path is only built here,
         // never checked to exist.
-        string installPath = Path.Combine(libraryPath, "steamapps", "common", installDir ?? name!);
-        return new InstalledGame(GameStore.Steam, appId!, name!.Trim(), installPath, size, updated);
+        string installPath = Path.Combine(libraryPath, "steamapps", "common", installDir ?? name);
+        return new InstalledGame(GameStore.Steam, appId, name.Trim(), installPath, size, updated);
     }
 
     /// <summary>True for Valve infrastructure rows (SDK tools, the Steamworks common
@@ -221,7 +221,7 @@ internal static class SteamLibraryScanner
             {
                 // The registry value is written with forward slashes, which are flipped here to
                 // match the form of the default candidates.
-                yield return registryPath!.Replace('/', '\\');
+                yield return registryPath.Replace('/', '\\');
             }
 
             string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
@@ -356,8 +356,8 @@ internal static class VdfParser
                     // Saved so that a close brace met in value position can be rewound. The outer
                     // loop then reads that brace again and closes the section.
                     int valuePos = pos;
-                    string? value = NextToken(text, ref pos, out TokenKind kind2);
-                    switch (kind2)
+                    string? value = NextToken(text, ref pos, out TokenKind valueKind);
+                    switch (valueKind)
                     {
                         case TokenKind.Open:
                             VdfNode child = new();
