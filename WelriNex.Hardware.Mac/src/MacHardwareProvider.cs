@@ -160,19 +160,19 @@ public sealed class MacHardwareProvider : IHardwareProvider
             // the new ticks still become the baseline.
             if (ticks.Length == _lastTicks.Length && ticks.Length > 0)
             {
-                double load = 0, cap = 0;
+                double load = 0, total = 0;
                 for (var i = 0; i < ticks.Length; i++)
                 {
                     double dLoad = ticks[i].Load - _lastTicks[i].Load;
                     double dTot = ticks[i].Total - _lastTicks[i].Total;
                     load += dLoad;
-                    cap += dTot;
+                    total += dTot;
                     // A core whose total ticks did not advance is skipped to avoid dividing by
                     // zero; for example 30 load ticks out of 120 gives 25%.
                     if (dTot > 0) readings.Add(new(ComponentKind.Processor, _cpuName, SensorKind.Load, $"Núcleo {i + 1}", dLoad / dTot * 100));
                 }
                 // The total goes to index 0 so it comes before the per-core readings.
-                if (cap > 0) readings.Insert(0, new(ComponentKind.Processor, _cpuName, SensorKind.Load, "CPU Total", load / cap * 100));
+                if (total > 0) readings.Insert(0, new(ComponentKind.Processor, _cpuName, SensorKind.Load, "CPU Total", load / total * 100));
             }
             _lastTicks = ticks;
 

@@ -68,19 +68,18 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
                   ?? _computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.GpuIntel);
         // The value is in MB and divided by 1024 below, so 8192 becomes 8 GB.
         var vramMb = gpu?.Sensors.FirstOrDefault(s => s.SensorType == SensorType.SmallData && s.Name == "GPU Memory Total")?.Value;
-        var memSum = _computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.Memory);
+        var memory = _computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.Memory);
         // Sums every Data sensor whose name starts with "Memory " with the trailing space, matched
         // ordinally. No memory hardware gives 0.
-        var totalMemGb = memSum is null ? 0f : memSum.Sensors
+        var totalMemGb = memory is null ? 0f : memory.Sensors
             .Where(s => s.SensorType == SensorType.Data && s.Name.StartsWith("Memory ", StringComparison.Ordinal))
             .Sum(s => s.Value ?? 0f);
 
         // Parts are ordered by ComponentKind value.
-        var inventory = new MachineInventory(DateTimeOffset.Now, parts.OrderBy(p => p.Kind).ToList())
+        return new MachineInventory(DateTimeOffset.Now, parts.OrderBy(p => p.Kind).ToList())
         {
-            Facts = WindowsFacts.Collect(cpu is null ? "" : NameOf(cpu), gpu is null ? "" : NameOf(gpu), vramMb is null ? null : vramMb.Value / 1024.0, totalMemGb)
+            Facts = WindowsFacts.Collect(cpu is null ? "" : NameOf(cpu), gpu is null ? "" : NameOf(gpu), vramMb / 1024.0, totalMemGb)
         };
-        return inventory;
     }, ct);
 
     public Task<SensorSnapshot> ReadSensorsAsync(CancellationToken ct = default) => Locked(() =>
@@ -160,7 +159,7 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
     }
 
     /// <summary>
-    /// Unlisted types give null and are skipped in both reads. All storage is reported as Ssd.
+    /// Unlisted types give null and are skipped in both reads.
     /// </summary>
     private static ComponentKind? Classify(HardwareType type) => type switch
     {
@@ -175,7 +174,7 @@ public sealed class WindowsHardwareProvider : IHardwareProvider, IDisposable
     };
 
     /// <summary>
-    /// Data sensors are reported as Memory; any other unlisted type becomes Unknown and is dropped.
+    /// Data sensors are reported as Data; any other unlisted type becomes Other and is dropped.
     /// </summary>
     private static SensorKind Map(SensorType type) => type switch
     {

@@ -1,5 +1,5 @@
 // Stand-in for LibreHardwareMonitorLib (not served by any registry here). It holds only the types
-// and members that WelriNexHardwareWindows calls. It reads no device: its Computer opens and closes
+// and members that WelriNex.Hardware.Windows calls. It reads no device: its Computer opens and closes
 // and holds no hardware, so the Windows provider builds and runs with nothing detected.
 
 namespace LibreHardwareMonitor.Hardware;
