@@ -57,7 +57,7 @@ public static class ReportPdf
             // QuestPDF picks up the family name stored inside each font file, not the file name.
             // The FontFamily strings used below ("Orbitron", "JetBrains Mono", "Inter") must match
             // those internal names.
-            FontManager.RegisterFontFromStream(stream);
+            FontManager.RegisterFont(stream);
         }
 
         // The flag is set only after every font registers, so if one font fails, the next call

@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF (not the real library): a small layout engine that draws through
-// SkiaSharp. It holds only what WelriNexApp's ReportPdf and ReportViewModel call.
+// SkiaSharp. It holds only what WelriNex.App's ReportPdf and ReportViewModel call.
 
 using SkiaSharp;
 
@@ -14,7 +14,7 @@ public static class FontManager
     /// Reads the whole stream now (the caller may dispose it right after) and keeps the typeface
     /// under the family name stored inside the font.
     /// </summary>
-    public static void RegisterFontFromStream(Stream stream)
+    public static void RegisterFont(Stream stream)
     {
         using var copy = new MemoryStream();
         stream.CopyTo(copy);

@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF (not the real library): a small layout engine that draws through
-// SkiaSharp. It holds only what WelriNexApp's ReportPdf and ReportViewModel call.
+// SkiaSharp. It holds only what WelriNex.App's ReportPdf and ReportViewModel call.
 //
 // Layout model: every element can Measure itself for a width, Split itself against the height left
 // on a page (the part that goes on this page, and the part that flows onto the next), and Draw

@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF (not the real library): a small layout engine that draws through
-// SkiaSharp. It holds only what WelriNexApp's ReportPdf and ReportViewModel call.
+// SkiaSharp. It holds only what WelriNex.App's ReportPdf and ReportViewModel call.
 
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -237,20 +237,20 @@ internal sealed partial class TextBlock : Element
             float wordWidth = word.Sum(t => t.Width);
             float spaceWidth = pendingSpaces.Sum(t => t.Width);
 
-            if (runs.Count > 0 && x + spaceWidth + wordWidth > width + 0.01f)
+            if (runs.Count > 0 && x + spaceWidth + wordWidth > width + Epsilon)
             {
                 Finish();
                 spaceWidth = 0;
             }
 
-            if (runs.Count == 0 && wordWidth > width + 0.01f)
+            if (runs.Count == 0 && wordWidth > width + Epsilon)
             {
                 // Cut the word: place clusters while they fit, at least one per line.
                 foreach (var part in word)
                 foreach (var cluster in TextLines.Clusters(part.Text))
                 {
                     float w = Measure(cluster, part.Style);
-                    if (runs.Count > 0 && x + w > width + 0.01f) Finish();
+                    if (runs.Count > 0 && x + w > width + Epsilon) Finish();
                     Place(new Token(TokenKind.Word, cluster, part.Style));
                 }
             }

@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF (not the real library): a small layout engine that draws through
-// SkiaSharp. It holds only what WelriNexApp's ReportPdf and ReportViewModel call.
+// SkiaSharp. It holds only what WelriNex.App's ReportPdf and ReportViewModel call.
 
 using QuestPDF.Elements;
 using QuestPDF.Infrastructure;
