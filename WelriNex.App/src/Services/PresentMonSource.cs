@@ -14,8 +14,8 @@ public sealed class PresentMonSource : IDisposable
         ["--output_stdout", "--no_console_stats", "--v1_metrics", "--stop_existing_session"];
 
     private Process? _process;
-    private int _application = -1;
-    private int _msBetweenPresents = -1;
+    private int _applicationColumn = -1;
+    private int _msBetweenPresentsColumn = -1;
 
     /// <summary>(processo, ms entre Presents), da thread de leitura da saída.</summary>
     public event Action<string, double>? Frame;
@@ -59,17 +59,17 @@ public sealed class PresentMonSource : IDisposable
     {
         if (string.IsNullOrEmpty(line)) return;
         var fields = line.Split(',');
-        if (_application < 0)
+        if (_applicationColumn < 0)
         {
-            _application = Array.IndexOf(fields, "Application");
-            _msBetweenPresents = Array.IndexOf(fields, "MsBetweenPresents");
+            _applicationColumn = Array.IndexOf(fields, "Application");
+            _msBetweenPresentsColumn = Array.IndexOf(fields, "MsBetweenPresents");
             return;
         }
-        if (_msBetweenPresents < 0 || fields.Length <= Math.Max(_application, _msBetweenPresents)) return;
-        if (double.TryParse(fields[_msBetweenPresents], System.Globalization.NumberStyles.Float,
+        if (_msBetweenPresentsColumn < 0 || fields.Length <= Math.Max(_applicationColumn, _msBetweenPresentsColumn)) return;
+        if (double.TryParse(fields[_msBetweenPresentsColumn], System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var ms))
         {
-            Frame?.Invoke(fields[_application], ms);
+            Frame?.Invoke(fields[_applicationColumn], ms);
         }
     }
 

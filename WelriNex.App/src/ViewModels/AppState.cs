@@ -35,8 +35,8 @@ public sealed partial class AppState : ObservableObject
     public Action<string>? Navigate { get; set; }
 
     /// <summary>
-    /// Carrega o inventário e explora/cria o resultado da máquina.
-    /// No modo simulado gera um resultado determinístico (como o POC); em máquina real
+    /// Carrega o inventário e carrega ou cria o resultado da máquina.
+    /// No modo simulado gera um resultado determinístico; em máquina real
     /// usa o registro persistido da máquina ou cria um resultado direto do inventário.
     /// Medição anterior (para o delta de saúde): em real é a penúltima medição já persistida.
     /// </summary>
@@ -60,14 +60,13 @@ public sealed partial class AppState : ObservableObject
     }
 
     /// <summary>
-    /// Recarrega o inventário (hardware detectado + refs positivas de catálogo),
+    /// Recarrega o inventário (hardware detectado),
     /// sem mexer num scan já testado — o refresh do dashboard não pode destruir um resultado
     /// que o usuário acabou de ver.
     /// </summary>
     public async Task RefreshInventoryAsync()
     {
-        var inventory = await Provider.IdentifyAsync();
-        Inventory = inventory;
+        Inventory = await Provider.IdentifyAsync();
         // Não tocar num scan já concluído: um resultado que o
         // usuário acabou de ver nunca é destruído nem remontado.
         if (Scan is null || !Scan.IsTested)

@@ -135,12 +135,10 @@ public sealed class CheckRowViewModel
 public sealed class FpsRowViewModel
 {
     public string Preset { get; }
-    public double Average { get; }
+    /// <summary>Bar width as a percentage of the shared scale, not a frame rate.</summary>
+    public double Percent { get; }
     public string Text { get; }
-    /// <summary>
-    /// Average is a bar width as a percentage of the shared scale, not a frame rate.
-    /// </summary>
-    public FpsRowViewModel(FpsEstimate f, double max) { Preset = f.Preset; Average = f.AverageFps / max * 100; Text = $"{f.AverageFps} / {f.OnePercentLowFps}"; }
+    public FpsRowViewModel(FpsEstimate f, double max) { Preset = f.Preset; Percent = f.AverageFps / max * 100; Text = $"{f.AverageFps} / {f.OnePercentLowFps}"; }
 }
 
 public sealed class SettingRowViewModel

@@ -126,7 +126,7 @@ public partial class MainViewModel : ViewModelBase
 }
 
 /// <summary>Entrada da navegação lateral: título de grupo ou item clicável.</summary>
-public abstract class NavEntry : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public abstract class NavEntry : ObservableObject
 {
 }
 
@@ -153,7 +153,7 @@ public sealed partial class NavItem : NavEntry
     public string Label { get; }
     public ComponentKind? Kind { get; }
     public Avalonia.Media.Geometry? Icon { get; }
-    public CommunityToolkit.Mvvm.Input.IRelayCommand SelectCommand { get; }
+    public IRelayCommand SelectCommand { get; }
 
     [ObservableProperty] private bool _isActive;
     [ObservableProperty] private Core.Grading.Grade? _grade;

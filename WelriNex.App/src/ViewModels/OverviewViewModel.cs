@@ -11,7 +11,7 @@ using WelriNex.Core.Model;
 namespace WelriNex.App.ViewModels;
 
 /// <summary>
-/// Tela inicial. Mostra o que já foi identificado (CPU/GPU/memória/armazenamento/rede)
+/// Tela inicial. Mostra o que já foi identificado (CPU/GPU/memória/armazenamento)
 /// mesmo antes de qualquer teste rodar — o inventário de
 /// hardware não depende dos benchmarks. A nota/PONTUAÇÃO só aparece depois do scan.
 /// </summary>
@@ -111,7 +111,7 @@ public partial class OverviewViewModel : ViewModelBase
     }
 }
 
-/// <summary>Card de um componente. Barra de saúde, grade A/B/C/D e nota reais quando ha medicao.</summary>
+/// <summary>Card de um componente. Barra de saúde, classe (E–SS) e nota reais quando ha medicao.</summary>
 public sealed class ComponentCardViewModel
 {
     public ComponentCardViewModel(ComponentResult c)

@@ -8,7 +8,7 @@ using WelriNex.Core.Scanning;
 
 namespace WelriNex.App.ViewModels;
 
-/// <summary>Resultado do scan: a classe (A–F) da máquina e os pontos de atenção.</summary>
+/// <summary>Resultado do scan: a classe (E–SS) da máquina e os pontos de atenção.</summary>
 public partial class ResultViewModel : ViewModelBase
 {
     private readonly AppState _state;
@@ -104,7 +104,7 @@ public partial class ResultViewModel : ViewModelBase
     }
 }
 
-/// <summary>Uma faixa na escala A–F (dispositivo da classe).</summary>
+/// <summary>Uma faixa na escala E–SS.</summary>
 public sealed class ScaleCellViewModel
 {
     public ScaleCellViewModel(Grade grade, bool isCurrent)

@@ -104,7 +104,7 @@ public partial class ScanViewModel : ViewModelBase, IActivatablePage
             CurrentStep = p.Step.DisplayName();
             // Step order comes from comparing ScanStep values, so the enum order must match the
             // run order, and every reported step needs a weight here. For example, with weights
-            // totalling 20, Battery at half done gives (3 + 2 × 0.5) / 20 × 100 = 20%.
+            // totalling 20, IdleSensors at half done gives (3 + 2 × 0.5) / 20 × 100 = 20%.
             double done = weights.Where(w => w.Key < p.Step).Sum(w => w.Value) + weights[p.Step] * p.StepFraction;
             Progress = done / weights.Values.Sum() * 100;
             // Pads to three digits, e.g. 7.4 gives "007%".

@@ -9,7 +9,7 @@ namespace WelriNex.Core.Simulation;
 /// Provedor simulado, usado nos sistemas que não têm provedor de hardware (Linux, por exemplo): um
 /// desktop de médio porte fixo, com sensores que acompanham o uso real de CPU deste processo, para
 /// a interface e o scan rodarem de ponta a ponta. <see cref="SampleScan"/> é o resultado de exemplo
-/// determinístico mostrado ao abrir o app (como o POC).
+/// determinístico mostrado ao abrir o app.
 /// </summary>
 public sealed class SimulatedHardwareProvider : IHardwareProvider
 {
